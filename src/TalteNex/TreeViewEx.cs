@@ -15,9 +15,9 @@ namespace TalteNex
 
         //Data Structure: columns of Form1.storage
         const int Storage_bufferCount = (int)0;
-        const int Storage_StartByte = (int)1;
-        const int Storage_EndElementCount = (int)2;
-        const int Storage_nodeCount = (int)3;
+        internal const int Storage_StartByte = (int)1;
+        internal const int Storage_EndElementCount = (int)2;
+        internal const int Storage_nodeCount = (int)3;
         const int Storage_totalNodes = (int)4;
         const int Storage_lineNbr = (int)5;
         const int Storage_begsw = (int)6;
@@ -58,7 +58,7 @@ namespace TalteNex
         int level1ErrorEndTagCount;
         int bufferSize = Form1.bufferSize;
         List<string> entityList = new List<string>();
-        string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Garnolor\\Xponenttemp";
+        internal string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Garnolor\\Xponenttemp";
         string quoteChar = string.Empty;
         string elementText = string.Empty;
         int arroffset = -1;
