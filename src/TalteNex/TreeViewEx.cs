@@ -822,13 +822,12 @@ namespace TalteNex
                 }
                 int index = 0;
                 // xmlfile name
-                index = IndexOfSlash(buff, ndx);
-                // The first field is measured from offset 0, so its length equals the index of the
-                // '/'. Every later field uses index - ndx.
+                // The path may hold '/' itself, so this field is read by the path's own length;
+                // every later field ends at the next '/'.
+                index = System.Text.Encoding.UTF8.GetByteCount(xmlfile);
                 dataString = System.Text.Encoding.UTF8.GetString(buff, ndx, index);
                 ndx = index + 1;
-                // The stored path must equal the current path exactly. Because fields end at '/',
-                // a path containing '/' would split into extra fields and fail this check.
+                // The stored path must equal the current path exactly.
                 if (dataString != xmlfile)
                 {
                     File.Delete(MetaFile);
