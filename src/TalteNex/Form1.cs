@@ -280,7 +280,7 @@ namespace TalteNex
             vScrollBar1.Maximum = Math.Max(0, xmlList.Items.Count - 1);
             vScrollBar1.LargeChange = Math.Max(1, n);
             vScrollBar1.Value = topRow;
-            lblStatus.Text = Path.GetFileName(xmlfile) + "    segment " + (currentSegment + 1) + " of " + (segmentCount + 1)
+            lblStatus.Text = xmlList.Items.Count == 0 ? string.Empty : Path.GetFileName(xmlfile) + "    segment " + (currentSegment + 1) + " of " + (segmentCount + 1)
                 + "    " + xmllNodeCount.ToString("N0") + " nodes    " + DEChildCount.ToString("N0") + " children of the document element";
         }
 
