@@ -15,7 +15,6 @@ namespace TalteNex
             this.ReadOnly = true;
             this.BorderStyle = BorderStyle.None;
             this.ScrollBars = RichTextBoxScrollBars.None;
-            this.Multiline = false;
             this.WordWrap = false;
             this.Height = this.Font.Height + 2;
         }
