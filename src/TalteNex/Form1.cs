@@ -234,7 +234,7 @@ namespace TalteNex
         }
 
         /// <summary>
-        /// Keeps one node for each row that fits in the tree.
+        /// Keeps one node for each row that fits in the tree; ShowRows fills them.
         /// </summary>
         private void BuildNodes()
         {
@@ -251,7 +251,6 @@ namespace TalteNex
                 node.KeyDown += new KeyEventHandler(this.node_KeyDown);
                 treeView.Controls.Add(node);
             }
-            ShowRows(topRow);
         }
 
         /// <summary>
@@ -385,6 +384,7 @@ namespace TalteNex
         private void treeView_Resize(object sender, EventArgs e)
         {
             BuildNodes();
+            ShowRows(topRow);
         }
 
         #endregion
