@@ -280,7 +280,7 @@ namespace TalteNex
             vScrollBar1.LargeChange = Math.Max(1, n);
             vScrollBar1.Value = topRow;
             lblStatus.Text = xmlList.Items.Count == 0 ? string.Empty : Path.GetFileName(xmlfile) + "    segment " + (currentSegment + 1) + " of " + (segmentCount + 1)
-                + "    " + xmllNodeCount.ToString("N0") + " nodes    " + DEChildCount.ToString("N0") + " children of the document element";
+                + (xmllNodeCount == 0 ? string.Empty : "    " + xmllNodeCount.ToString("N0") + " nodes    " + DEChildCount.ToString("N0") + " children of the document element");
         }
 
         /// <summary>

@@ -99,12 +99,14 @@ namespace TalteNex.Tests
             using (Form1 form = Ui.Open(path))
             {
                 segments = Form1.segmentCount;
+                Assert.EndsWith("12,002 nodes    3,000 children of the document element", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
             }
             string table = File.ReadAllText(path + ".mta");
             using (Form1 form = Ui.Open(path))
             {
                 Assert.Equal(table, File.ReadAllText(path + ".mta"));
                 Assert.Equal(segments, Form1.segmentCount);
+                Assert.DoesNotContain("nodes", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
                 Ui.PageDownTo(form, 1);
                 Assert.Equal("<book id=\"bk200\">", Ui.Selected(form));
             }
