@@ -750,7 +750,8 @@ namespace TalteNex
                 splitArray = segmentAttributes.Split(">".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 for (int spltr = 0; spltr < splitArray.Length; spltr++)
                 {
-                    if (localList.Items[0].ToString() == splitArray[spltr])
+                    // A row holds the tag with its closing '>' and the row markers after it.
+                    if (localList.Items[0].ToString().TrimStart().StartsWith(splitArray[spltr] + ">&v="))
                     {
                         localList.Items.RemoveAt(0);
                     }
@@ -762,9 +763,10 @@ namespace TalteNex
                 segmentAttributes = Form1.storage[segment, Storage_endsw];
                 splitArray = segmentAttributes.Split(">".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 int i = localList.Items.Count - 1;
-                for (int spltr = 0; spltr < splitArray.Length; spltr++)
+                // The end tags were written innermost first, so the last row holds the last one.
+                for (int spltr = splitArray.Length - 1; spltr >= 0; spltr--)
                 {
-                    if (localList.Items[i].ToString() == splitArray[spltr])
+                    if (localList.Items[i].ToString().TrimStart().StartsWith(splitArray[spltr] + ">&v="))
                     {
                         localList.Items.RemoveAt(i);
                     }
@@ -1132,13 +1134,13 @@ namespace TalteNex
                     if (bytes[index] == ']')
                     {
                         // At least three characters must remain for "]]>" to be checked inside the
-                        // buffer.
-                        if ((end - index) >= 3)
+                        // buffer: two more steps of offset bytes after this one.
+                        if ((end - index) > 2 * offset)
                         {
-                            index = index + offset;
-                            if (bytes[index] != ']') continue;
-                            index = index + offset;
-                            if (bytes[index] != '>') continue;
+                            // A ']' that does not start "]]>" is passed one character at a time,
+                            // so a run such as "]]]>" still ends the section.
+                            if (bytes[index + offset] != ']' || bytes[index + 2 * offset] != '>') continue;
+                            index = index + 2 * offset;
                             // Moves the stream back from the end of the buffer to the '>' of
                             // "]]>".
                             endPos = endPos - (end - index);
@@ -1232,6 +1234,8 @@ namespace TalteNex
                 endTagCount = 0;
                 elementCount = 0;
                 endTagWithinElementCount = 0;
+                totalElementCount = 0;
+                nodeChildCount = 0;
                 locfs = new FileStream(xmlfile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 nodeCount = 0;
                 processedWithinElement = false;
@@ -1733,7 +1737,7 @@ namespace TalteNex
                 // this list as well and the file is treated as one segment.
                 if (locfs.Length - locfs.Position < 10000)
                 {
-                    segmentPartition(localList);
+                    segmentPartition(localList, settingsIndex);
                     reader.Close();
                     Form1.sourceRead = true;
                     Form1.segmentCount = 0;      // the remainder is loaded into the first segment
@@ -1798,7 +1802,7 @@ namespace TalteNex
         /// It uses the shared reader and counters, and its rows have the same format as
         /// InitialLoadList.
         /// </summary>
-        private int segmentPartition(ListBox local)
+        private int segmentPartition(ListBox local, int level)
         {
             string endtagstring = string.Empty;
             string textStr = string.Empty;
@@ -1807,9 +1811,8 @@ namespace TalteNex
             StringBuilder sbatts = new StringBuilder();
             string dataStr = string.Empty;
             string nodetype = string.Empty;
-            // Starts again at level 0, so levels of the appended rows count from 0 and not from
-            // the level where the first segment stopped.
-            int settingsIndex = 0;
+            // Goes on at the level where the first segment stopped.
+            int settingsIndex = level;
             string istr;
             int xd;
             while (!reader.EOF)      // read the rest of the file
@@ -2467,9 +2470,10 @@ namespace TalteNex
                             if (depth == 1)
                             {
                                 nodeChildCount++;
-                                // Adds the nodes read so far to level1Nodes at each level-1 start.
-                                // The split rule subtracts this sum.
-                                level1Nodes += readCount;
+                                // Records the segment's node count at each level-1 start,
+                                // counting this node, as the first segment's begin does. The
+                                // split rule subtracts it.
+                                level1Nodes = nodeCount - beg + 1;
                             }
                             elementCount++;
                             nodeCount++;

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -32,6 +33,19 @@ namespace TalteNex.Tests
                 Assert.Equal("<item id=\"2\" />", Ui.Selected(form));
                 Ui.Press(form, Keys.Up);
                 Assert.Equal("<title>Tom &amp; Jerry &lt;3</title>", Ui.Selected(form));
+            }
+        }
+
+        [Fact]
+        public void FileEndingSoonAfterTheFirstSegment_IsReadWhole_AtItsLevels()
+        {
+            using (Form1 form = Ui.Open(Ui.Books("tail.xml", 210)))
+            {
+                string[] rows = form.xmlList.Items.Cast<object>().Select(r => r.ToString().TrimStart()).ToArray();
+                Assert.Equal(0, Form1.segmentCount);
+                Assert.Contains(rows, r => r.StartsWith("<book id=\"bk209\">&v=1&"));
+                Assert.StartsWith("</catalog>&v=0&", rows.Last());
+                Assert.EndsWith("210 children of the document element", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
             }
         }
 
@@ -88,6 +102,44 @@ namespace TalteNex.Tests
                     Assert.Equal(new[] { 40, 40, 60 }, nodes.Take(3).Select(n => n.Left));
                 }
                 Assert.StartsWith("</catalog>&v=0&", form.xmlList.Items[form.xmlList.Items.Count - 1].ToString().TrimStart());
+
+                // Read into an empty list, a segment keeps none of the start tags added in front of it.
+                ListBox empty = new ListBox();
+                using (FileStream fs = File.OpenRead(path))
+                {
+                    form.treeView.LoadBufferFromSource(Form1.enc, fs, empty, Convert.ToInt64(Form1.storage[1, 1]), Convert.ToInt64(Form1.storage[2, 1]),
+                        Convert.ToInt32(Form1.storage[1, 2]), 2);
+                }
+                Assert.Equal(Form1.storage[1, 4], empty.Items.Count.ToString());
+                Assert.StartsWith("</book>", empty.Items[0].ToString().TrimStart());
+            }
+        }
+
+        [Fact]
+        public void Utf16FileWithListsInCData_IsSplitIntoSegments_ToTheEnd()
+        {
+            StringBuilder sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-16\"?>\n<catalog>\n");
+            for (int i = 0; i < 3000; i++)
+            {
+                sb.Append("  <book id=\"bk" + i + "\">\n    <author>Author " + i + "</author>\n  </book>\n");
+                if (i == 1500)
+                {
+                    sb.Append("  <code><![CDATA[" + string.Concat(Enumerable.Repeat("[[1, 2], [3, 4]]\n", 20000)) + "[[5, 6]]]]></code>\n");
+                }
+            }
+            string path = Ui.Write("cdata16.xml", sb.Append("</catalog>\n").ToString(), Encoding.Unicode);
+            using (Form1 form = Ui.Open(path))
+            {
+                int last = Form1.segmentCount;
+                Assert.InRange(last, 2, 10);
+                ListBox rows = new ListBox();
+                using (FileStream fs = File.OpenRead(path))
+                {
+                    long start = Convert.ToInt64(Form1.storage[last, 1]);
+                    form.treeView.LoadBufferFromSource(Form1.enc, fs, rows, start, start, 0, Convert.ToInt32(Form1.storage[last, 3]));
+                }
+                Assert.Equal(Form1.storage[last, 4], rows.Items.Count.ToString());
+                Assert.StartsWith("</catalog>&v=0&", rows.Items[rows.Items.Count - 1].ToString().TrimStart());
             }
         }
 

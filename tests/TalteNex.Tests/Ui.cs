@@ -18,13 +18,13 @@ namespace TalteNex.Tests
     /// </summary>
     static class Ui
     {
-        public static string Write(string name, string xml)
+        public static string Write(string name, string xml, Encoding encoding = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), "taltenex-tests");
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, name);
             File.Delete(path + ".mta");
-            File.WriteAllText(path, xml);
+            File.WriteAllText(path, xml, encoding ?? new UTF8Encoding(false));
             return path;
         }
 
