@@ -250,10 +250,6 @@ namespace TalteNex
                 }
                 else if (type == readDirectionUp)
                 {
-                    // When reading upward, the new bytes go in front. _startoflasttrun then marks
-                    // where the bytes that were already held begin.
-                    _startoflasttrun = (int)(limit - offset);
-
                     limit = (_lastsegmentend - _visibleBytes.Length);
                     // The prepended range is the WINDOWSIZE bytes just before the current buffer
                     // start. It is clamped at 0 and pulled back to a line start.
@@ -262,6 +258,9 @@ namespace TalteNex
                         offset = 0;
                     else if (offset > 0)
                         offset -= WindowCorrection(offset, limit);
+                    // When reading upward, the new bytes go in front. _startoflasttrun then marks
+                    // where the bytes that were already held begin.
+                    _startoflasttrun = (int)(limit - offset);
 
                     aByte = new byte[_visibleBytes.Length];
                     _visibleBytes.CopyTo(aByte, 0);
@@ -283,8 +282,8 @@ namespace TalteNex
             {
                 if (type == readDirectionDown)
                 {
-                    offset = _lastsegmentend + BYTEOFFSET;
-                    limit = offset + WINDOWSIZE;
+                    offset = _lastsegmentend;
+                    limit = (_currentsegment == LASTSEGMENT) ? fs.Length : offset + WINDOWSIZE;
                     limit += MoveLimitForward(offset, limit);
 
                     // Keeps only the newer of the two held segments, then appends the next one.
@@ -355,6 +354,7 @@ namespace TalteNex
             string s = string.Empty;
             int res = -1;
             int count = 0;
+            int bom = 0;
 
             // Two-byte encodings step in two-byte units. Every byte count below is a character
             // count multiplied by BYTEOFFSET.
@@ -458,14 +458,15 @@ namespace TalteNex
                     }
                 }
 
-                // The BOM length is taken off here because it is added to the start offset when
-                // decoding.
-                _expectedsegmentend -= _computeencodingbom;
+                // The BOM is skipped only where the view starts at the beginning of the file. Its
+                // length is taken off here because it is added to the start offset when decoding.
+                bom = (_visiblestartbyte <= 0 && _lastsegmentend == _visibleBytes.Length) ? _computeencodingbom : 0;
+                _expectedsegmentend -= bom;
                 txtSourceText.Clear();
 
                 //position compensation, new lines and returns
                 ReadPreamble(_computeencodingbom);
-                byteCount = MoveLimitForward(_computeencodingbom);
+                byteCount = MoveLimitForward(bom);
                 if (byteCount > 0 && (_visiblestartbyte + _expectedsegmentend + byteCount) < _visibleBytes.Length)
                     _expectedsegmentend += byteCount;
                 //end of position compensation
@@ -474,23 +475,23 @@ namespace TalteNex
                     _visiblestartbyte = 0;
                 // This clamp keeps the start inside the buffer so GetString does not throw on an
                 // overrun.
-                if ((_visiblestartbyte + _computeencodingbom) > _visibleBytes.Length)
-                    _visiblestartbyte = _visibleBytes.Length - (_computeencodingbom + _expectedsegmentend);
+                if ((_visiblestartbyte + bom) > _visibleBytes.Length)
+                    _visiblestartbyte = _visibleBytes.Length - (bom + _expectedsegmentend);
 
                 if (_fileEncoding.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
-                    txtSourceText.Text = s + System.Text.Encoding.BigEndianUnicode.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    txtSourceText.Text = s + System.Text.Encoding.BigEndianUnicode.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
                 else if (_fileEncoding.BodyName == "utf-16" || _fileEncoding.BodyName.ToUpper().StartsWith("UNICODE"))
-                    txtSourceText.Text = s + System.Text.Encoding.Unicode.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    txtSourceText.Text = s + System.Text.Encoding.Unicode.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
                 else
-                    txtSourceText.Text = s + System.Text.Encoding.UTF8.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    txtSourceText.Text = s + System.Text.Encoding.UTF8.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
                 _lastSegmentStart = _visiblestartbyte;
-                _visibleendbyte = _visiblestartbyte + _computeencodingbom + _expectedsegmentend;
+                _visibleendbyte = _visiblestartbyte + bom + _expectedsegmentend;
                 // End of file is only possible in the last segment. _atEndOfFile stops small
                 // increments from reading further.
                 if ((_visibleendbyte >= (_visibleBytes.Length - _computeencodingbom) && _currentsegment == LASTSEGMENT))
                     _atEndOfFile = true;
                 // The next forward page starts right after the bytes just shown.
-                _visiblestartbyte += _computeencodingbom + _expectedsegmentend;
+                _visiblestartbyte += bom + _expectedsegmentend;
                 txtSourceText.SelectionStart = 0;
                 txtSourceText.SelectionLength = 0;
 
@@ -579,28 +580,30 @@ namespace TalteNex
 
                 _visibleendbyte = _visiblestartbyte + _expectedsegmentend;
                 string sTemp = string.Empty;
+                // As above, the BOM is skipped only where the view starts at the beginning of the file.
+                bom = (_visiblestartbyte == 0 && _lastsegmentend == _visibleBytes.Length) ? _computeencodingbom : 0;
 
                 // Line alignment is skipped only at the true start of the file, where byte 0 is
                 // already a line start.
                 if (_currentsegment > 0 || _visiblestartbyte > 0)
                 {
                     ReadPreamble(_computeencodingbom);
-                    res = MoveLimitForward(_computeencodingbom);
+                    res = MoveLimitForward(bom);
                     if (res > 0 && (_visiblestartbyte + _expectedsegmentend + res) < _visibleBytes.Length)
                         _expectedsegmentend += res;
                 }
 
                 if (_visiblestartbyte < 0)
                     _visiblestartbyte = 0;
-                if ((_visiblestartbyte + _computeencodingbom) > _visibleBytes.Length)
-                    _visiblestartbyte = _visibleBytes.Length - (_computeencodingbom + _expectedsegmentend);
+                if ((_visiblestartbyte + bom) > _visibleBytes.Length)
+                    _visiblestartbyte = _visibleBytes.Length - (bom + _expectedsegmentend);
 
                 if (_fileEncoding.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
-                    sTemp = System.Text.Encoding.BigEndianUnicode.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    sTemp = System.Text.Encoding.BigEndianUnicode.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
                 else if (_fileEncoding.BodyName == "utf-16" || _fileEncoding.BodyName.ToUpper().StartsWith("UNICODE"))
-                    sTemp = System.Text.Encoding.Unicode.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    sTemp = System.Text.Encoding.Unicode.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
                 else
-                    sTemp = System.Text.Encoding.UTF8.GetString(_visibleBytes, _visiblestartbyte + _computeencodingbom, _expectedsegmentend);
+                    sTemp = System.Text.Encoding.UTF8.GetString(_visibleBytes, _visiblestartbyte + bom, _expectedsegmentend);
 
                 _lastSegmentStart = _visiblestartbyte;
                 txtSourceText.Clear();
@@ -610,8 +613,8 @@ namespace TalteNex
                 txtSourceText.SelectionStart = txtSourceText.TextLength;
                 txtSourceText.ScrollToCaret();
                 lastposition = txtSourceText.SelectionStart;
-                _visibleendbyte = _visiblestartbyte + _computeencodingbom + _expectedsegmentend;
-                _visiblestartbyte += _computeencodingbom + _expectedsegmentend;
+                _visibleendbyte = _visiblestartbyte + bom + _expectedsegmentend;
+                _visiblestartbyte += bom + _expectedsegmentend;
             }
         }
 
@@ -1223,6 +1226,7 @@ namespace TalteNex
             _lastSegmentStart = 0;
             lastposition = 0;
             _atEndOfFile = false;
+            BYTEOFFSET = 1;
             // The next lines reset all view state. SetForm also runs again when a new file is
             // opened or dropped.
             txtSourceText.WordWrap = true;
@@ -1231,7 +1235,7 @@ namespace TalteNex
             {
                 fs = new FileStream(_filename, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 System.Windows.Forms.MessageBox.Show("Unable to open file. " + ex.Message);
                 return;
@@ -1262,15 +1266,14 @@ namespace TalteNex
             {
                 BYTEOFFSET = 2;
                 _fileEncoding = new UnicodeEncoding();
-                // The skip of 4 for a UTF-16 BOM counts bytes, not the 2-byte BOM itself.
-                _computeencodingbom = 4;
+                _computeencodingbom = 2;
 
             }
             else if (_visibleBytes[0] == 0xFE && _visibleBytes[1] == 0xFF)
             {
                 BYTEOFFSET = 2;
                 _fileEncoding = new UnicodeEncoding(true, true);
-                _computeencodingbom = 4;
+                _computeencodingbom = 2;
             }
             else if (_visibleBytes[0] == 0xEF && _visibleBytes[1] == 0xBB && _visibleBytes[2] == 0xBF)
             {
@@ -1405,6 +1408,7 @@ namespace TalteNex
         private void FileDragDrop(object sender, DragEventArgs e)
         {
             string[] files;
+            string previous = _filename;
 
             files = (string[])e.Data.GetData(DataFormats.FileDrop);
             _filename = files[0];
@@ -1413,6 +1417,12 @@ namespace TalteNex
 
             txtSourceText.Clear();
             SetForm();
+            // A file that cannot be shown leaves the previous one in view.
+            if (!fs.CanRead)
+            {
+                _filename = previous;
+                SetForm();
+            }
         }
 
         private void FileDragEnter(object sender, DragEventArgs e)
@@ -1482,8 +1492,10 @@ namespace TalteNex
                         txtSourceText.SelectionStart = charindex;
                         for (i = 0; i < cols; i++)
                         {
-                            charindex = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
-                            txtSourceText.SelectionStart = charindex;
+                            // The character before the first one of the top row is on the row
+                            // above it.
+                            charindex = txtSourceText.GetCharIndexFromPosition(new Point(0, 0));
+                            txtSourceText.SelectionStart = Math.Max(charindex - 1, 0);
                         }
                         txtSourceText.ResumeLayout();
                     }
@@ -1660,8 +1672,11 @@ namespace TalteNex
         private void ViewSource_FormClosing(object sender, FormClosingEventArgs e)
         {
             this.Cursor = Cursors.Default;
-            fs.Close();
-            fs.Dispose();
+            if (fs != null)
+            {
+                fs.Close();
+                fs.Dispose();
+            }
         }
         private void ViewSource_Resize(object sender, EventArgs e)
         {
@@ -1798,20 +1813,30 @@ namespace TalteNex
                     MessageBox.Show("This does not appear to be an XML file.");
                     return;
                 }
+                string previous = _filename;
                 _filename = openFileDialog1.FileName;
                 fs.Close();
                 fs.Dispose();
                 txtSourceText.Clear();
 
                 SetForm();
+                // A file that cannot be shown leaves the previous one in view.
+                if (!fs.CanRead)
+                {
+                    _filename = previous;
+                    SetForm();
+                }
             }
         }
 
         private void menuFileExit_Click(object sender, System.EventArgs e)
         {
             DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            fs.Close();
-            fs.Dispose();
+            if (fs != null)
+            {
+                fs.Close();
+                fs.Dispose();
+            }
             this.Close();
         }
 

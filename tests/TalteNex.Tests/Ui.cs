@@ -91,7 +91,23 @@ namespace TalteNex.Tests
 
         public static void Press(Control control, Keys keys, string handler = "OnKeyDown")
         {
-            typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(keys) });
+            Raise(control, handler, new KeyEventArgs(keys));
+        }
+
+        /// <summary>
+        /// Raises an event of the control, such as OnDragDrop or OnScroll, as Windows Forms does.
+        /// </summary>
+        public static void Raise(Control control, string handler, EventArgs e)
+        {
+            control.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+        }
+
+        /// <summary>
+        /// Drops a file or folder on the control.
+        /// </summary>
+        public static void Drop(Control control, string path)
+        {
+            Raise(control, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
         }
 
         /// <summary>
