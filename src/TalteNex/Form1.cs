@@ -21,7 +21,7 @@ namespace TalteNex
         internal static string[,] storage;
         internal static int segmentCount;
         internal static int totalNodeCount;
-        internal static int xmllNodeCount;
+        internal static int xmlNodeCount;
         internal static int DEChildCount;
         internal static int currentSegment;
         internal static ArrayList bufferedSegments = new ArrayList();
@@ -146,7 +146,7 @@ namespace TalteNex
             sourceRead = false;
             killAsync = false;
             segmentCount = 0;
-            xmllNodeCount = 0;
+            xmlNodeCount = 0;
             DEChildCount = 0;
             currentSegment = 0;
             bufferedSegments.Clear();
@@ -182,7 +182,7 @@ namespace TalteNex
         }
 
         /// <summary>
-        /// The document element's row, which CreatetempFile writes in front of every later segment.
+        /// The document element's row, which CreateTempFile writes in front of every later segment.
         /// </summary>
         private void SetDocElemTreeNode()
         {
@@ -280,7 +280,7 @@ namespace TalteNex
             vScrollBar1.LargeChange = Math.Max(1, n);
             vScrollBar1.Value = topRow;
             lblStatus.Text = xmlList.Items.Count == 0 ? string.Empty : Path.GetFileName(xmlfile) + "    segment " + (currentSegment + 1) + " of " + (segmentCount + 1)
-                + (xmllNodeCount == 0 ? string.Empty : "    " + xmllNodeCount.ToString("N0") + " nodes    " + DEChildCount.ToString("N0") + " children of the document element");
+                + (xmlNodeCount == 0 ? string.Empty : "    " + xmlNodeCount.ToString("N0") + " nodes    " + DEChildCount.ToString("N0") + " children of the document element");
         }
 
         /// <summary>

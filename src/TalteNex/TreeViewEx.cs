@@ -14,25 +14,25 @@ namespace TalteNex
         #region Data
 
         //Data Structure: columns of Form1.storage
-        const int Storage_bufferCount = (int)0;
-        internal const int Storage_StartByte = (int)1;
-        internal const int Storage_EndElementCount = (int)2;
-        internal const int Storage_nodeCount = (int)3;
-        const int Storage_totalNodes = (int)4;
-        const int Storage_lineNbr = (int)5;
-        const int Storage_begsw = (int)6;
-        const int Storage_endsw = (int)7;
-        const int Storage_nodeChildCount = (int)8;
-        const int Storage_Separator = (int)9;
-        const int Storage_SegmentmentAtts = (int)10;
-        const int Storage_Size = (int)11;
+        const int Storage_bufferCount = 0;
+        internal const int Storage_StartByte = 1;
+        internal const int Storage_EndElementCount = 2;
+        internal const int Storage_nodeCount = 3;
+        const int Storage_totalNodes = 4;
+        const int Storage_lineNbr = 5;
+        const int Storage_begsw = 6;
+        const int Storage_endsw = 7;
+        const int Storage_nodeChildCount = 8;
+        const int Storage_Separator = 9;
+        const int Storage_SegmentAtts = 10;
+        const int Storage_Size = 11;
 
         // Xml Member variables
         TreeViewEx TViewEx;
         IXmlLineInfo linfo;
         bool IsEmptyElement;
-        bool topScriptRerun;
-        bool outerReportLimit;
+        bool secondPassRun;
+        bool elementIsOpen;
         XmlReader reader;
         int loadBufferCount;
         int nodeCount;
@@ -50,7 +50,7 @@ namespace TalteNex
         FileStream locfs;
         int seg;
         int readPos;
-        bool sourceIsGrowing;
+        bool equalsBeforeGT;
         RichTextBox selectedRichTextBox;
         int currentLineNumber;
         int level1OpenCount;
@@ -360,7 +360,7 @@ namespace TalteNex
                 stopCount = 2000000000;
             }
             // For big-endian UTF-16, the file is read one byte earlier so the copied bytes keep
-            // the same pairing as CreatetempFile expects.
+            // the same pairing as CreateTempFile expects.
             if (startByte > 0 && enc.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
             {
                 startByte--;
@@ -370,7 +370,7 @@ namespace TalteNex
             {
                 // Any failure while writing the temporary file is reported as a permission problem
                 // with the temporary folder.
-                tempFile = CreatetempFile(startByte, stopByte, localfs, segment);
+                tempFile = CreateTempFile(startByte, stopByte, localfs, segment);
             }
             catch (Exception)
             {
@@ -472,7 +472,7 @@ namespace TalteNex
                         }
                         // The root element's start tag is shown only in the first segment and its
                         // end tag only in the last. In other segments they are the wrapper tags
-                        // added by CreatetempFile.
+                        // added by CreateTempFile.
                         if (xmlReader.Name == Form1.rootNode)
                         {
                             if (xmlReader.NodeType == XmlNodeType.Element & segment > 0 || xmlReader.NodeType == endTagNodeType & segment < Form1.segmentCount)
@@ -490,7 +490,7 @@ namespace TalteNex
                                 nodetype = xmlReader.NodeType.ToString();
                                 if (xmlReader.IsEmptyElement)
                                 {
-                                    outerReportLimit = false;
+                                    elementIsOpen = false;
                                     endtagstring = " />";
                                     // A self-closed element is a complete node and counts toward
                                     // the end-tag limit, as the byte scanners count "/>".
@@ -499,7 +499,7 @@ namespace TalteNex
                                 else
                                 {
                                     endtagstring = ">";
-                                    outerReportLimit = true;
+                                    elementIsOpen = true;
                                 }
                                 // With attributes the start tag stays open ("<a ") and the
                                 // attribute builder adds the closing; without attributes the
@@ -538,7 +538,7 @@ namespace TalteNex
                                     sbatts.Append(endtagstring);
                                 }
                                 sbatts.Append("&v=" + System.Convert.ToString(level) + "&e=true&nodetype=" + nodetype + "&t=false&a=" + xmlReader.HasAttributes.ToString().ToLower() + "&l=" + lineNbr.ToString() + "&");
-                                if (outerReportLimit)
+                                if (elementIsOpen)
                                 {
                                     // Only an open start tag raises the level. A self-closed one
                                     // leaves the level unchanged for the next sibling.
@@ -656,7 +656,7 @@ namespace TalteNex
                                     }
                                 }
                                 processedWithinElement = false;
-                                outerReportLimit = false;
+                                elementIsOpen = false;
                                 break;
                             case XmlNodeType.CDATA:
                                 dataStr = "<![CDATA[" + xmlReader.Value + "]]>&v=" + System.Convert.ToString(level)
@@ -817,8 +817,8 @@ namespace TalteNex
                 using (fs)
                 {
                     fileLen = (int)fs.Length;
-                    buff = new byte[(int)fileLen];
-                    fs.Read(buff, 0, (int)buff.Length);
+                    buff = new byte[fileLen];
+                    fs.Read(buff, 0, buff.Length);
                     fs.Close();
                     fs.Dispose();
                 }
@@ -844,10 +844,10 @@ namespace TalteNex
                 long lng = new FileInfo(xmlfile).LastWriteTime.ToFileTime();
                 if (string.Compare(lng.ToString(), dataString) != 0)
                 {
-                    var m_File= new FileInfo(MetaFile);
+                    var metaFileInfo= new FileInfo(MetaFile);
                     // The read-only flag is cleared first, because File.Delete fails on a
                     // read-only file.
-                    m_File.IsReadOnly = false;
+                    metaFileInfo.IsReadOnly = false;
                     File.Delete(MetaFile);
                     return false;
                 }
@@ -973,13 +973,13 @@ namespace TalteNex
         }
         /// <summary>
         /// Returns the index of the first '&gt;' at or after start, or -1. When checkForEqual is
-        /// set, it also records in the sourceIsGrowing field whether an '=' came before that
+        /// set, it also records in the equalsBeforeGT field whether an '=' came before that
         /// '&gt;'. That field is read right afterwards by the end-tag scanners.
         /// </summary>
         private int IndexOfGT(byte[] bytes, int start, bool checkForEqual)
         {
             // Cleared on every call, so the flag describes only the most recent search.
-            sourceIsGrowing = false;
+            equalsBeforeGT = false;
             int index = -1;
             if (start < 0)
                 return index;
@@ -994,7 +994,7 @@ namespace TalteNex
                 }
                 if (checkForEqual && bytes[i] == '=')
                 {
-                    sourceIsGrowing = true;
+                    equalsBeforeGT = true;
                 }
             }
             return index;
@@ -1063,7 +1063,7 @@ namespace TalteNex
         /// the '&gt;' found is not inside an attribute value. "&lt;!" and "&lt;?" tags are always
         /// accepted.
         /// </summary>
-        private bool IsSelfClosed(byte[] bytes, int ltPos, int gtPos, int offset)
+        private bool QuotesBalanced(byte[] bytes, int ltPos, int gtPos, int offset)
         {
             if (bytes[ltPos + 1] == '!' || bytes[ltPos + 1] == '?') return true;
             // Only the quote kind that opened the value decides when it closes. A quote of the
@@ -1210,11 +1210,11 @@ namespace TalteNex
             string endtagstring = string.Empty;
             string textStr = string.Empty;
             bool processedWithinElement;
-            string atts;
+            string transitionStr;
             StringBuilder sbatts;
             string dataStr;
             string nodetype;
-            int settingsIndex = 0;
+            int level = 0;
             long endst = 0;
             // Runs at most twice: once with Form1.bufferSize, and once more when the end offset is
             // over 20,000,000 bytes and the buffer size has been reduced.
@@ -1239,11 +1239,11 @@ namespace TalteNex
                 locfs = new FileStream(xmlfile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 nodeCount = 0;
                 processedWithinElement = false;
-                atts = string.Empty;
+                transitionStr = string.Empty;
                 sbatts = new StringBuilder();
                 dataStr = string.Empty;
                 nodetype = string.Empty;
-                settingsIndex = 0;
+                level = 0;
                 endst = 0;
                 level1CloseCount = 0;
                 level1OpenCount = 0;
@@ -1335,7 +1335,7 @@ namespace TalteNex
                         reader.Read();
                         if (reader.NodeType == XmlNodeType.Whitespace | reader.NodeType == XmlNodeType.SignificantWhitespace)
                         {
-                            atts += reader.Value; continue;
+                            transitionStr += reader.Value; continue;
                         }
                         currentLineNumber = linfo.LineNumber;
                         IsEmptyElement = false;
@@ -1353,14 +1353,14 @@ namespace TalteNex
                                     nodetype = reader.NodeType.ToString();
                                     // Level 1 means a direct child of the root. It counts as a
                                     // child and resets the start used for the buffer-size split.
-                                    if (settingsIndex == 1)
+                                    if (level == 1)
                                     {
                                         nodeChildCount++; begin = loadBufferCount + 1;
                                     }
                                     if (reader.IsEmptyElement)
                                     {
                                         IsEmptyElement = true;
-                                        outerReportLimit = false;
+                                        elementIsOpen = false;
                                         endtagstring = " />";
                                         // Self-closed tags are counted apart from end tags. Their
                                         // sum is the end-tag count that FindEndElement must skip,
@@ -1369,7 +1369,7 @@ namespace TalteNex
                                     }
                                     else
                                     {
-                                        outerReportLimit = true;
+                                        elementIsOpen = true;
                                         endtagstring = ">";
                                         // Open non-root elements are kept on a stack. An empty
                                         // stack at a split point means no element is open across
@@ -1409,11 +1409,11 @@ namespace TalteNex
                                     }
                                     // Without the markers, for error messages.
                                     lastElementRead = dataStr + sbatts.ToString();
-                                    sbatts.Append("&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + nodetype + "&t=false&a=" + reader.HasAttributes.ToString().ToLower()
+                                    sbatts.Append("&v=" + Convert.ToString(level) + "&e=true&nodetype=" + nodetype + "&t=false&a=" + reader.HasAttributes.ToString().ToLower()
                                     + "&l=" + linfo.LineNumber.ToString() + "&");
-                                    if (outerReportLimit)
+                                    if (elementIsOpen)
                                     {
-                                        settingsIndex += 1;
+                                        level += 1;
                                     }
                                     processedWithinElement = false;
                                     // Estimates segment size in characters, not bytes. It is used
@@ -1443,7 +1443,7 @@ namespace TalteNex
                                     }
                                     else
                                     {
-                                        dataStr = textStr + "&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                        dataStr = textStr + "&v=" + Convert.ToString(level) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                         nodeCount += 1;
                                         totalElementCount += 1;
                                     }
@@ -1460,7 +1460,7 @@ namespace TalteNex
                                     endTagCount++;
                                     // Lowers the display level before the end tag row is built, so
                                     // "</a>" is shown at the level of "<a>".
-                                    settingsIndex--;
+                                    level--;
                                     xd = 0;
                                     if (processedWithinElement)
                                     {
@@ -1489,11 +1489,11 @@ namespace TalteNex
                                         else if (!dataStr.Contains("/>&v="))
                                         {
                                             nodeCount += 1;
-                                            dataStr = "</" + reader.Name + ">&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType) + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                            dataStr = "</" + reader.Name + ">&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType) + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                         }
                                     }
                                     processedWithinElement = false;
-                                    outerReportLimit = false;
+                                    elementIsOpen = false;
                                     break;
                                 }
                             case XmlNodeType.EntityReference:
@@ -1517,7 +1517,7 @@ namespace TalteNex
                                         }
                                         else
                                         {
-                                            dataStr = textStr + "&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                            dataStr = textStr + "&v=" + Convert.ToString(level) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                             nodeCount += 1;
                                             totalElementCount += 1;
                                         }
@@ -1528,7 +1528,7 @@ namespace TalteNex
                                 {
                                     nodeCount += 1;
                                     totalElementCount += 1;
-                                    dataStr = "<![CDATA[" + reader.Value + "]]>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                    dataStr = "<![CDATA[" + reader.Value + "]]>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                         + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     processedWithinElement = false;
                                     segmentBytes += dataStr.Length;
@@ -1538,7 +1538,7 @@ namespace TalteNex
                                 {
                                     nodeCount += 1;
                                     totalElementCount += 1;
-                                    dataStr = "<?" + reader.Name + " " + reader.Value + "?>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                    dataStr = "<?" + reader.Name + " " + reader.Value + "?>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                         + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     processedWithinElement = false;
                                     segmentBytes += dataStr.Length;
@@ -1548,7 +1548,7 @@ namespace TalteNex
                                 {
                                     nodeCount += 1;
                                     totalElementCount += 1;
-                                    dataStr = "<!--" + reader.Value + "-->&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                    dataStr = "<!--" + reader.Value + "-->&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                         + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     processedWithinElement = false;
                                     segmentBytes += dataStr.Length;
@@ -1558,7 +1558,7 @@ namespace TalteNex
                                 {
                                     nodeCount += 1;
                                     totalElementCount += 1;
-                                    dataStr = "<?xml " + reader.Value +"?>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                    dataStr = "<?xml " + reader.Value +"?>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                         + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     processedWithinElement = false;
                                     break;
@@ -1579,7 +1579,7 @@ namespace TalteNex
                                     // node does not give the markup as written.
                                     dataStr = FindDocType(locfs, Form1.enc, endTagCount);
                                     Form1.dtdSubset = dataStr;
-                                    dataStr = dataStr + "&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + reader.NodeType + "&t=false&a=false";
+                                    dataStr = dataStr + "&v=" + Convert.ToString(level) + "&e=true&nodetype=" + reader.NodeType + "&t=false&a=false";
                                     processedWithinElement = false;
                                     break;
                                 }
@@ -1676,9 +1676,9 @@ namespace TalteNex
                     }
                     if (!string.IsNullOrEmpty(dataStr))
                     {
-                        localList.Items.Add(atts + dataStr + sbatts.ToString());
+                        localList.Items.Add(transitionStr + dataStr + sbatts.ToString());
                         loadBufferCount++;
-                        atts = string.Empty;
+                        transitionStr = string.Empty;
                         // Split point. The buffer is full (more rows than bufferSize, or over
                         // 50,000,000 characters), and either an end tag was just read at depth 1,
                         // with no open element, or after bufferSize rows since the last level-1
@@ -1712,9 +1712,9 @@ namespace TalteNex
                     nodeCount = localList.Items.Count;
                     Form1.storage[0, Storage_lineNbr] = Convert.ToString(currentLineNumber);
                     Form1.storage[0, Storage_nodeChildCount] = Convert.ToString(elementCount);
-                    Form1.storage[0, Storage_SegmentmentAtts] = sbSegmentAttributes.ToString();
+                    Form1.storage[0, Storage_SegmentAtts] = sbSegmentAttributes.ToString();
                     Form1.storage[0, Storage_Separator] = ",";
-                    Form1.xmllNodeCount = totalElementCount;
+                    Form1.xmlNodeCount = totalElementCount;
                     Form1.DEChildCount = nodeChildCount;
                     return nodeCount;
                 }
@@ -1737,7 +1737,7 @@ namespace TalteNex
                 // this list as well and the file is treated as one segment.
                 if (locfs.Length - locfs.Position < 10000)
                 {
-                    segmentPartition(localList, settingsIndex);
+                    segmentPartition(localList, level);
                     reader.Close();
                     Form1.sourceRead = true;
                     Form1.segmentCount = 0;      // the remainder is loaded into the first segment
@@ -1746,9 +1746,9 @@ namespace TalteNex
                     nodeCount = localList.Items.Count;
                     Form1.storage[0, Storage_lineNbr] = Convert.ToString(currentLineNumber);
                     Form1.storage[0, Storage_nodeChildCount] = Convert.ToString(elementCount);
-                    Form1.storage[0, Storage_SegmentmentAtts] = sbSegmentAttributes.ToString();
+                    Form1.storage[0, Storage_SegmentAtts] = sbSegmentAttributes.ToString();
                     Form1.storage[0, Storage_Separator] = ",";
-                    Form1.xmllNodeCount = totalElementCount;
+                    Form1.xmlNodeCount = totalElementCount;
                     Form1.DEChildCount = nodeChildCount;
                     return nodeCount;
                 }
@@ -1776,11 +1776,11 @@ namespace TalteNex
                     bufferSize = bufferSize / 2;
                 }
                 // A second pass is run only once, and only if the size changed.
-                if (topScriptRerun || bufferSize == Form1.bufferSize)
+                if (secondPassRun || bufferSize == Form1.bufferSize)
                 {
                     break;
                 }
-                topScriptRerun = true;                              // must iterate again with the smaller buffer size
+                secondPassRun = true;                              // must iterate again with the smaller buffer size
                 CloseSourceFile();
                 localList.Items.Clear();
                 // Cleared so the next pass finds the root name again.
@@ -1794,25 +1794,23 @@ namespace TalteNex
             nodeCount = localList.Items.Count;
             nextLineCount = currentLineNumber;
             nextEndst = endst;
-            nextLevel = settingsIndex;
+            nextLevel = level;
             return nodeCount;
         }
         /// <summary>
         /// Reads the rest of the file into the list after a first segment that nearly reaches EOF.
         /// It uses the shared reader and counters, and its rows have the same format as
-        /// InitialLoadList.
+        /// InitialLoadList. It goes on at the given level, where the first segment stopped.
         /// </summary>
         private int segmentPartition(ListBox local, int level)
         {
             string endtagstring = string.Empty;
             string textStr = string.Empty;
             bool processedWithinElement = false;
-            string atts = string.Empty;
+            string transitionStr = string.Empty;
             StringBuilder sbatts = new StringBuilder();
             string dataStr = string.Empty;
             string nodetype = string.Empty;
-            // Goes on at the level where the first segment stopped.
-            int settingsIndex = level;
             string istr;
             int xd;
             while (!reader.EOF)      // read the rest of the file
@@ -1822,7 +1820,7 @@ namespace TalteNex
                     reader.Read();
                     if (reader.NodeType == XmlNodeType.Whitespace | reader.NodeType == XmlNodeType.SignificantWhitespace)
                     {
-                        atts += reader.Value; continue;
+                        transitionStr += reader.Value; continue;
                     }
                     currentLineNumber = linfo.LineNumber;
                     IsEmptyElement = false;
@@ -1837,17 +1835,17 @@ namespace TalteNex
                                 nodeCount++;
                                 totalElementCount++;
                                 nodetype = reader.NodeType.ToString();
-                                if (settingsIndex == 1) { nodeChildCount++; }
+                                if (level == 1) { nodeChildCount++; }
                                 if (reader.IsEmptyElement)
                                 {
                                     IsEmptyElement = true;
-                                    outerReportLimit = false;
+                                    elementIsOpen = false;
                                     endtagstring = " />";
                                     endTagWithinElementCount++;
                                 }
                                 else
                                 {
-                                    outerReportLimit = true;
+                                    elementIsOpen = true;
                                     endtagstring = ">";
                                 }
                                 dataStr = "<" + reader.Name + (reader.HasAttributes ? " " : endtagstring);
@@ -1882,12 +1880,12 @@ namespace TalteNex
                                     sbatts.Append(endtagstring);
                                 }
                                 lastElementRead = dataStr + sbatts.ToString();
-                                sbatts.Append("&v=" + Convert.ToString(settingsIndex) + "&e=true"
+                                sbatts.Append("&v=" + Convert.ToString(level) + "&e=true"
                                    + "&nodetype=" + nodetype + "&t=false&a=" + reader.HasAttributes.ToString().ToLower()
                                     + "&l=" + linfo.LineNumber.ToString() + "&");
-                                if (outerReportLimit)
+                                if (elementIsOpen)
                                 {
-                                    settingsIndex += 1;
+                                    level += 1;
                                 }
                                 processedWithinElement = false;
                                 break;
@@ -1913,7 +1911,7 @@ namespace TalteNex
                                 }
                                 else
                                 {
-                                    dataStr = textStr + "&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                    dataStr = textStr + "&v=" + Convert.ToString(level) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     nodeCount += 1;
                                     totalElementCount += 1;
                                 }
@@ -1922,7 +1920,7 @@ namespace TalteNex
                         case XmlNodeType.EndElement:
                             {
                                 endTagCount++;
-                                settingsIndex--;
+                                level--;
                                 xd = 0;
                                 if (processedWithinElement)
                                 {
@@ -1948,11 +1946,11 @@ namespace TalteNex
                                     else if (!dataStr.Contains("/>&v="))
                                     {
                                         nodeCount += 1;
-                                        dataStr = "</" + reader.Name + ">&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType) + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                        dataStr = "</" + reader.Name + ">&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType) + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                     }
                                 }
                                 processedWithinElement = false;
-                                outerReportLimit = false;
+                                elementIsOpen = false;
                                 break;
                             }
                         case XmlNodeType.EntityReference:
@@ -1976,7 +1974,7 @@ namespace TalteNex
                                     }
                                     else
                                     {
-                                        dataStr = textStr + "&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
+                                        dataStr = textStr + "&v=" + Convert.ToString(level) + "&e=true&nodetype=Text&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                         nodeCount += 1;
                                         totalElementCount += 1;
                                     }
@@ -1987,7 +1985,7 @@ namespace TalteNex
                             {
                                 nodeCount += 1;
                                 totalElementCount += 1;
-                                dataStr = "<![CDATA[" + reader.Value + "]]>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                dataStr = "<![CDATA[" + reader.Value + "]]>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                     + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                 processedWithinElement = false;
                                 break;
@@ -1996,7 +1994,7 @@ namespace TalteNex
                             {
                                 nodeCount += 1;
                                 totalElementCount += 1;
-                                dataStr = "<?" + reader.Name + " " + reader.Value + "?>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                dataStr = "<?" + reader.Name + " " + reader.Value + "?>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                     + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                 processedWithinElement = false;
                                 break;
@@ -2005,7 +2003,7 @@ namespace TalteNex
                             {
                                 nodeCount += 1;
                                 totalElementCount += 1;
-                                dataStr = "<!--" + reader.Value + "-->&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                dataStr = "<!--" + reader.Value + "-->&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                     + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                 processedWithinElement = false;
                                 break;
@@ -2014,7 +2012,7 @@ namespace TalteNex
                             {
                                 nodeCount += 1;
                                 totalElementCount += 1;
-                                dataStr = "<?xml " + reader.Value + "?>&v=" + Convert.ToString(settingsIndex) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
+                                dataStr = "<?xml " + reader.Value + "?>&v=" + Convert.ToString(level) + "&e=true&nodetype=" + Convert.ToString(reader.NodeType)
                                     + "&t=false&a=" + reader.HasAttributes.ToString().ToLower() + "&l=" + linfo.LineNumber.ToString() + "&";
                                 processedWithinElement = false;
                                 break;
@@ -2112,8 +2110,8 @@ namespace TalteNex
                 }
                 if (!string.IsNullOrEmpty(dataStr))
                 {
-                    local.Items.Add(atts + dataStr + sbatts.ToString());
-                    atts = string.Empty;
+                    local.Items.Add(transitionStr + dataStr + sbatts.ToString());
+                    transitionStr = string.Empty;
                 }
             }           // end while
             reader.Close();
@@ -2154,11 +2152,11 @@ namespace TalteNex
         /// </summary>
         private int SegmentStartBytes_Body(Encoding xmlEncoding, string xmlFile)
         {
-            int low = 10000;
+            int ram = 10000;
             perfCounter pc = null;
             // The first Ram() result is thrown away and the second is used. If the counter is
             // unavailable, 10000 stays as a value that passes the low-memory check.
-            try { pc = new perfCounter(); pc.Ram(); low = pc.Ram(); }
+            try { pc = new perfCounter(); pc.Ram(); ram = pc.Ram(); }
             catch (Exception) { }
 
             int depth = 0;
@@ -2183,7 +2181,7 @@ namespace TalteNex
             Form1.storage[0, Storage_totalNodes] = System.Convert.ToString(nextNodeCount);
             Form1.storage[0, Storage_nodeChildCount] = System.Convert.ToString(nextElementCount);
             Form1.storage[0, Storage_nodeCount] = "0";
-            Form1.storage[0, Storage_SegmentmentAtts] = sbSegmentAttributes.ToString();
+            Form1.storage[0, Storage_SegmentAtts] = sbSegmentAttributes.ToString();
             Form1.storage[0, Storage_Separator] = ",";
 
             // always the 1st segment
@@ -2197,7 +2195,7 @@ namespace TalteNex
             int prevSeg = 0;        // previous segment
             int segCount = 0;
             string[,] tmp = null;
-            bool knowDevice = false;
+            bool pathPromptShown = false;
             string value = string.Empty;
 
             System.Windows.Forms.DialogResult dlgr;
@@ -2215,11 +2213,11 @@ namespace TalteNex
                 {
                     if (pc != null)
                     {
-                        low = pc.Ram();
+                        ram = pc.Ram();
                     }
                     // Below 100 (the message shows the unit as MB) scanning stops with an
                     // OutOfMemoryException.
-                    if (low < 100)
+                    if (ram < 100)
                     {
                         Form1.fatalError = true;
                         CloseSourceFile();
@@ -2227,9 +2225,9 @@ namespace TalteNex
                     }
                     endTagCount = GetSegmentxmlNodeData(segCount, ref depth);
                     // The prompt about more than 10,000 paths is shown once per scan.
-                    if (Form1.ProcessXmlPaths && Form1.PathList.Count > 10000 && !knowDevice)
+                    if (Form1.ProcessXmlPaths && Form1.PathList.Count > 10000 && !pathPromptShown)
                     {
-                        knowDevice = true;
+                        pathPromptShown = true;
                         dlgr = System.Windows.Forms.MessageBox.Show("Unique XML paths exceeds 10,000 which may significantly increase parsing time." + System.Environment.NewLine + "To prevented this, uncheck the Process XML paths option. Continue or Cancel?",
                             "", System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Exclamation);
                         if (dlgr == System.Windows.Forms.DialogResult.No || dlgr == System.Windows.Forms.DialogResult.Cancel)
@@ -2289,7 +2287,7 @@ namespace TalteNex
                 {
                     Form1.fatalError = true;
                     CloseSourceFile();
-                    throw new Exception(m.Message + System.Environment.NewLine + nodeCount.ToString() + " nodes read. RAM= " + low.ToString() + " MB");
+                    throw new Exception(m.Message + System.Environment.NewLine + nodeCount.ToString() + " nodes read. RAM= " + ram.ToString() + " MB");
                 }
                 catch (Exception e)
                 {
@@ -2346,7 +2344,7 @@ namespace TalteNex
                     Form1.storage[segCount + 1, Storage_StartByte] = System.Convert.ToString(seek);
                     // The nodeCount column of the next row holds the depth at the split.
                     Form1.storage[segCount + 1, Storage_nodeCount] = System.Convert.ToString(depth);
-                    Form1.storage[segCount, Storage_SegmentmentAtts] = sbSegmentAttributes.ToString();
+                    Form1.storage[segCount, Storage_SegmentAtts] = sbSegmentAttributes.ToString();
                     Form1.storage[segCount, Storage_Separator] = ",";
                     if (locfs.CanSeek)
                     {
@@ -2379,13 +2377,13 @@ namespace TalteNex
                     Form1.storage[prevSeg - 1, Storage_nodeChildCount] = System.Convert.ToString(rs + elementCount);
                     rs = Convert.ToInt32(Form1.storage[prevSeg - 1, Storage_totalNodes]);
                     Form1.storage[prevSeg - 1, Storage_totalNodes] = System.Convert.ToString(rs + (nodeCount - loaded));
-                    Form1.storage[prevSeg - 1, Storage_SegmentmentAtts] = Form1.storage[prevSeg - 1, Storage_SegmentmentAtts].ToString() + sbSegmentAttributes.ToString();
+                    Form1.storage[prevSeg - 1, Storage_SegmentAtts] = Form1.storage[prevSeg - 1, Storage_SegmentAtts].ToString() + sbSegmentAttributes.ToString();
                     Form1.storage[prevSeg - 1, Storage_lineNbr] = System.Convert.ToString(currentLineNumber);
                     Form1.storage[prevSeg, Storage_EndElementCount] = "";
                     Form1.storage[prevSeg, Storage_StartByte] = "";
                     Form1.storage[prevSeg, Storage_nodeCount] = "";
                     Form1.storage[prevSeg, Storage_lineNbr] = "";
-                    Form1.storage[prevSeg, Storage_SegmentmentAtts] = "";
+                    Form1.storage[prevSeg, Storage_SegmentAtts] = "";
                     Form1.storage[prevSeg, Storage_Separator] = ",";
                     prevSeg -= 1;
                 }
@@ -2395,7 +2393,7 @@ namespace TalteNex
                     Form1.storage[prevSeg, Storage_EndElementCount] = System.Convert.ToString(endTagCount + endTagWithinElementCount);
                     Form1.storage[prevSeg, Storage_totalNodes] = System.Convert.ToString(nodeCount - loaded);
                     Form1.storage[prevSeg, Storage_lineNbr] = Convert.ToString(currentLineNumber);
-                    Form1.storage[prevSeg, Storage_SegmentmentAtts] = sbSegmentAttributes.ToString();
+                    Form1.storage[prevSeg, Storage_SegmentAtts] = sbSegmentAttributes.ToString();
                     Form1.storage[prevSeg, Storage_Separator] = ",";
                 }
             }
@@ -2410,7 +2408,7 @@ namespace TalteNex
             locfs.Close();
             locfs.Dispose();
             reader.Close();
-            Form1.xmllNodeCount = totalElementCount;
+            Form1.xmlNodeCount = totalElementCount;
             Form1.sourceRead = true;
             if (Form1.segmentCount > 0)
             {
@@ -2663,7 +2661,7 @@ namespace TalteNex
         /// XmlTextReader can parse the result. The file is always tempPath\taltenex.tmp, so each call
         /// overwrites the previous one.
         /// </summary>
-        private string CreatetempFile(long startByte, long stopByte, FileStream mfs, int hstry)
+        private string CreateTempFile(long startByte, long stopByte, FileStream mfs, int segment)
         {
             int len=0;
             Encoding localEnc = Form1.enc;
@@ -2673,9 +2671,9 @@ namespace TalteNex
             string bstr = string.Empty;
 
             // add the start tags missing at the beginning of the segment
-            if (!string.IsNullOrEmpty(Form1.storage[hstry, Storage_begsw]))
+            if (!string.IsNullOrEmpty(Form1.storage[segment, Storage_begsw]))
             {
-                bstr = Form1.storage[hstry, Storage_begsw];
+                bstr = Form1.storage[segment, Storage_begsw];
                 len =  localEnc.GetByteCount(bstr.ToCharArray());
                 beginBytes = new byte[len];
                 arrByte = bstr.ToCharArray();
@@ -2696,9 +2694,9 @@ namespace TalteNex
                 }
             }
             // add the end tags that close the segment
-            if (!string.IsNullOrEmpty(Form1.storage[hstry, Storage_endsw]))
+            if (!string.IsNullOrEmpty(Form1.storage[segment, Storage_endsw]))
             {
-                bstr = Form1.storage[hstry, Storage_endsw];
+                bstr = Form1.storage[segment, Storage_endsw];
                 len = localEnc.GetByteCount(bstr.ToCharArray());
                 endBytes = new byte[len];
                 arrByte = bstr.ToCharArray();
@@ -2846,10 +2844,10 @@ namespace TalteNex
         {
             // 1 for one-byte text, 2 for two-byte text. ReadByteBE reads that many bytes and keeps
             // the last.
-            int encoding = 1;
+            int byteWidth = 1;
             if (enc.BodyName == "utf-16" || enc.BodyName.ToUpper().StartsWith("UNICODE"))
             {
-                encoding = 2;
+                byteWidth = 2;
             }
             string retStr = string.Empty;
             bool fnd = false;
@@ -2877,7 +2875,7 @@ namespace TalteNex
                         {
                             fs.Seek(0, SeekOrigin.Begin);
                         }
-                        else if (encoding == 2)
+                        else if (byteWidth == 2)
                         {
                             fs.Seek(fpos - 1, SeekOrigin.Begin);
                         }
@@ -2893,14 +2891,14 @@ namespace TalteNex
                 {
                     // For two-byte text this keeps the second byte of each pair, which holds the
                     // ASCII value for big-endian text.
-                    b = ReadByteBE(encoding, fs);
-                    fpos += encoding;
+                    b = ReadByteBE(byteWidth, fs);
+                    fpos += byteWidth;
                     if (b != lt)
                     {
                         continue;
                     }
-                    bbeg = fpos - encoding;
-                    b = ReadByteBE(encoding, fs); fpos += encoding;
+                    bbeg = fpos - byteWidth;
+                    b = ReadByteBE(byteWidth, fs); fpos += byteWidth;
                     if (b != bang)
                     {
                         continue;
@@ -2908,7 +2906,7 @@ namespace TalteNex
                     int k = 0;
                     for (; k < keyword.Length; k++)
                     {
-                        b = ReadByteBE(encoding, fs); fpos += encoding;
+                        b = ReadByteBE(byteWidth, fs); fpos += byteWidth;
                         if (b != keyword[k])
                         {
                             break;
@@ -2922,19 +2920,19 @@ namespace TalteNex
                     // skipped first, so a '>' inside it does not end the scan.
                     while (b != gt)
                     {
-                        b = ReadByteBE(encoding, fs); fpos += encoding;
+                        b = ReadByteBE(byteWidth, fs); fpos += byteWidth;
                         if (b == lbracket)   // internal subset
                         {
-                            b = ReadByteBE(encoding, fs); fpos += encoding;
+                            b = ReadByteBE(byteWidth, fs); fpos += byteWidth;
                             while (b != rbracket)
                             {
-                                fpos += encoding; b = ReadByteBE(encoding, fs);
+                                fpos += byteWidth; b = ReadByteBE(byteWidth, fs);
                             }
                             if (b == rbracket)
                             {
                                 while (b != gt)
                                 {
-                                    fpos += encoding; b = ReadByteBE(encoding, fs);
+                                    fpos += byteWidth; b = ReadByteBE(byteWidth, fs);
                                 }
                                 if (b == gt)
                                 {
@@ -2992,7 +2990,7 @@ namespace TalteNex
         /// </summary>
         private long FindEndElementUTF16_Body(FileStream fs, Encoding enc, int stopCount)
         {
-            bool mropentag = false;        // the previous buffer ended with '/' followed by '>'
+            bool splitSelfClose = false;        // the previous buffer ended with '/' followed by '>'
             long flen = fs.Length;
             // A distance of 2 between characters assumes a two-byte code unit, which is the case
             // for "utf-16" and the UNICODE body names that reach this method.
@@ -3020,10 +3018,10 @@ namespace TalteNex
                         handle = new byte[bufferLength];
                     }
                     if (bufferLength <= 0) { break; }
-                    mropentag = false;
+                    splitSelfClose = false;
                     if (handle[bufferLength - 1] == '/' && cpos < flen)
                     {
-                        if (fs.ReadByte() == '>') { mropentag = true; }
+                        if (fs.ReadByte() == '>') { splitSelfClose = true; }
                         fs.Seek(-1, SeekOrigin.Current);
                     }
                     fs.Read(handle, 0, bufferLength);
@@ -3102,7 +3100,7 @@ namespace TalteNex
                                     // The fourth argument of 1 moves the quote scan one byte
                                     // further, so it starts on the same byte of each two-byte
                                     // character that the '<' test used.
-                                    if (!sourceIsGrowing || IsSelfClosed(handle, arroffset, arrended, 1))
+                                    if (!equalsBeforeGT || QuotesBalanced(handle, arroffset, arrended, 1))
                                     {
                                         arroffset = -1;
                                     }
@@ -3140,7 +3138,7 @@ namespace TalteNex
                                     break;
                                 }
                                 arrended = IndexOfGT(handle, seg, false);
-                                if (arrended > 0 || (arrended == 0 && mropentag != false))
+                                if (arrended > 0 || (arrended == 0 && splitSelfClose))
                                 {
                                     if (arrended == 0 || handle[arrended - bytestep] == '/')
                                     {
@@ -3219,7 +3217,7 @@ namespace TalteNex
         {
             // Set when this buffer's last byte is '/' and the next byte in the file is '>'. A "/>"
             // split across two buffers is then still counted as one self-closed tag.
-            bool mropentag = false;        // the previous buffer ended with '/' followed by '>'
+            bool splitSelfClose = false;        // the previous buffer ended with '/' followed by '>'
             long flen = fs.Length;
             int elementsRead = 0;
             // Reads in 40960-byte blocks. Files shorter than that are read in a single block of
@@ -3253,12 +3251,12 @@ namespace TalteNex
                         handle = new byte[bufferLength];
                     }
                     if (bufferLength <= 0) { break; }  // end of file
-                    mropentag = false;
+                    splitSelfClose = false;
                     // Looks one byte past the block that is about to be read and then seeks back,
                     // so the stream position is unchanged for the Read below.
                     if (handle[bufferLength - 1] == '/' && cpos < flen)
                     {
-                        if (fs.ReadByte() == '>') { mropentag = true; }
+                        if (fs.ReadByte() == '>') { splitSelfClose = true; }
                         fs.Seek(-1, SeekOrigin.Current);
                     }
                     fs.Read(handle, 0, bufferLength);      // read one block into memory for analysis
@@ -3321,7 +3319,7 @@ namespace TalteNex
                                     arroffset = -1;
                                     break;
                                 }
-                                // Passing true makes IndexOfGT set sourceIsGrowing when an '='
+                                // Passing true makes IndexOfGT set equalsBeforeGT when an '='
                                 // appears before the '>', meaning the tag has attributes whose
                                 // values might contain '>'.
                                 arrended = IndexOfGT(handle, arroffset, true);
@@ -3346,11 +3344,11 @@ namespace TalteNex
                                         if (seg < bufferLength) { continue; }
                                         break;
                                     }
-                                    // For a tag with attributes, IsSelfClosed checks that the
+                                    // For a tag with attributes, QuotesBalanced checks that the
                                     // quotes are balanced. If they are not, the '>' found lies
                                     // inside an attribute value, and arroffset is kept so the same
                                     // tag is scanned again from seg.
-                                    if (!sourceIsGrowing || IsSelfClosed(handle, arroffset, arrended, 0))
+                                    if (!equalsBeforeGT || QuotesBalanced(handle, arroffset, arrended, 0))
                                     {
                                         arroffset = -1;
                                     }
@@ -3390,7 +3388,7 @@ namespace TalteNex
                                 arrended = IndexOfGT(handle, seg, false);
                                 // arrended == 0 counts only when the previous block ended with '/'
                                 // and this one begins with '>', which is the split "/>" case.
-                                if (arrended > 0 || (arrended == 0 && mropentag != false))
+                                if (arrended > 0 || (arrended == 0 && splitSelfClose))
                                 {
                                     if (arrended == 0 || handle[arrended - 1] == '/')
                                     {
