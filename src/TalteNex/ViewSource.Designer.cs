@@ -154,7 +154,7 @@ namespace TalteNex
             this.menuFileOpen.Size = new System.Drawing.Size(103, 22);
             this.menuFileOpen.Text = "&Open";
             this.menuFileOpen.ToolTipText = "Open an XML file";
-            this.menuFileOpen.Click += new System.EventHandler(this.fileToolStripMenuItem_Click);
+            this.menuFileOpen.Click += new System.EventHandler(this.menuFileOpen_Click);
             // 
             // ViewSource
             // 

@@ -24,7 +24,7 @@ namespace TalteNex
         private long _errorLineOffset;
         private long[,] _visiblesegments;
         private List<int> _segmentlist;
-        private int _startoflasttrun;
+        private int _startoflastrun;
         private int _currentsegment;
         private long _lastsegmentend;
         private int _computeencodingbom;
@@ -37,13 +37,13 @@ namespace TalteNex
         private int _linesinwindow;
         private int _displaycolumns;
         private int _lineheight;
-        private int _nsbasemult;
+        private int _charwidth;
         private int _wintop;
         private int _visiblestartbyte;
         private int _visibleendbyte;
         private int _xaxismod = 1;
-        private int _currentVScrollBarMax;
-        private long _filelenght;
+        private int _caretlinetop;
+        private long _filelength;
         private int lastposition;
         private bool _scrollIsAtEnd = true;
         private bool _stopscrolling = true;
@@ -98,25 +98,21 @@ namespace TalteNex
             }
             set { this._txtIsDirty = value; }
         }
-        private int CalcLineHeight()
+        private int CalcCharWidth()
         {
             Font f = this.txtSourceText.Font;
 
-            int lineHeight;
-
             //calculate the width of one character
-            lineHeight = (int)(TextRenderer.MeasureText("  ", f) - TextRenderer.MeasureText(" ", f)).Width;
-
-            return lineHeight;
+            return (TextRenderer.MeasureText("  ", f) - TextRenderer.MeasureText(" ", f)).Width;
 
         }
         private void ScrollUp()
         {
-            ReadSegment(1, false, false);
+            ReadSegment(readDirectionUp, false, false);
         }
         private void ScrollDown()
         {
-            ReadSegment(0, false, false);
+            ReadSegment(readDirectionDown, false, false);
         }
         /// <summary>
         /// Reads one window of the file into _visibleBytes. Returns 0 without reading when the
@@ -130,7 +126,6 @@ namespace TalteNex
                 return 0;
             }
 
-            int res = 0;
             long offset = 0;
           long limit = 0;
 
@@ -141,18 +136,18 @@ namespace TalteNex
                     // Segment start: each earlier segment counts WINDOWSIZE bytes plus BYTEOFFSET
                     // bytes. For example, with WINDOWSIZE 1,000,000 and BYTEOFFSET 1, segment 3
                     // starts at 3,000,003.
-                    offset = (long)segment * (long)WINDOWSIZE + BYTEOFFSET * segment;
+                    offset = segment * WINDOWSIZE + BYTEOFFSET * segment;
                 }
                 else
                 {
-                    offset = (long)0;
+                    offset = 0;
                 }
 
                 // The last segment runs to the end of the file, so it also takes the remainder
                 // left by the integer division that set LASTSEGMENT.
                 if (segment == LASTSEGMENT)
                 {
-                    limit = (long)(fs.Length);
+                    limit = fs.Length;
                 }
                 else
                 {
@@ -163,7 +158,7 @@ namespace TalteNex
             {
                 if (segment > 0)
                 {
-                    offset = (long)segment * (long)WINDOWSIZE + BYTEOFFSET * segment;
+                    offset = segment * WINDOWSIZE + BYTEOFFSET * segment;
                     limit = offset + WINDOWSIZE;
                 }
                 else /* ie. segment == 0 */
@@ -176,18 +171,16 @@ namespace TalteNex
             // This must be set before ReadBytes, because WindowCorrection and MoveLimitForward
             // decide from _currentsegment whether to adjust the range.
             _currentsegment = segment;
-            res = ReadBytes(offset, limit, readdirection);
-
-            return res;
+            return ReadBytes(offset, limit, readdirection);
 
         }
 
         /// <summary>
         /// Holds at most two segments in _visibleBytes. _segmentlist records which segments are
-        /// held, and _startoflasttrun is where the second one begins in the buffer. A third read
+        /// held, and _startoflastrun is where the second one begins in the buffer. A third read
         /// drops the segment at the far end from the direction of travel.
         /// </summary>
-        private int ReadBytes(long offset, long limit, int type)
+        private int ReadBytes(long offset, long limit, int readdirection)
         {
             int bytecount = 0;
             int checkpoint = 0;
@@ -207,12 +200,12 @@ namespace TalteNex
                 }
                 else
                 {
-                    checkpoint = (int)WindowCorrection(offset, limit);
+                    checkpoint = WindowCorrection(offset, limit);
                     if (checkpoint > 0)
                     {
                         offset -= checkpoint;
                     }
-                    checkpoint = (int)MoveLimitForward(offset, limit);
+                    checkpoint = MoveLimitForward(offset, limit);
                     if (checkpoint > 0)
                         limit += checkpoint;
                 }
@@ -231,13 +224,13 @@ namespace TalteNex
             }
             else if (_segmentlist.Count == 1)
             {
-                if (type == readDirectionDown)
+                if (readdirection == readDirectionDown)
                 {
                     // Appends the next range after the byte held at the end of the buffer. Only
                     // the limit is corrected; the offset keeps the previous end.
                     offset = _lastsegmentend;
                     limit += MoveLimitForward(offset, limit);
-                    _startoflasttrun = _visibleBytes.Length;
+                    _startoflastrun = _visibleBytes.Length;
                     aByte = new byte[_visibleBytes.Length];
                     _visibleBytes.CopyTo(aByte, 0);
                     bytecount = (int)(_visibleBytes.Length + (limit - offset));
@@ -248,7 +241,7 @@ namespace TalteNex
                     _segmentlist.Add(_currentsegment);
                     _lastsegmentend = limit;
                 }
-                else if (type == readDirectionUp)
+                else if (readdirection == readDirectionUp)
                 {
                     limit = (_lastsegmentend - _visibleBytes.Length);
                     // The prepended range is the WINDOWSIZE bytes just before the current buffer
@@ -258,9 +251,9 @@ namespace TalteNex
                         offset = 0;
                     else if (offset > 0)
                         offset -= WindowCorrection(offset, limit);
-                    // When reading upward, the new bytes go in front. _startoflasttrun then marks
+                    // When reading upward, the new bytes go in front. _startoflastrun then marks
                     // where the bytes that were already held begin.
-                    _startoflasttrun = (int)(limit - offset);
+                    _startoflastrun = (int)(limit - offset);
 
                     aByte = new byte[_visibleBytes.Length];
                     _visibleBytes.CopyTo(aByte, 0);
@@ -280,23 +273,23 @@ namespace TalteNex
             }
             else if (_segmentlist.Count == 2)
             {
-                if (type == readDirectionDown)
+                if (readdirection == readDirectionDown)
                 {
                     offset = _lastsegmentend;
                     limit = (_currentsegment == LASTSEGMENT) ? fs.Length : offset + WINDOWSIZE;
                     limit += MoveLimitForward(offset, limit);
 
                     // Keeps only the newer of the two held segments, then appends the next one.
-                    aByte = new byte[_visibleBytes.Length - _startoflasttrun];
-                    Array.Copy(_visibleBytes, _startoflasttrun, aByte, 0, _visibleBytes.Length - _startoflasttrun);
+                    aByte = new byte[_visibleBytes.Length - _startoflastrun];
+                    Array.Copy(_visibleBytes, _startoflastrun, aByte, 0, _visibleBytes.Length - _startoflastrun);
                     _visibleBytes = new byte[aByte.Length + (int)(limit - offset)];
                     Array.Copy(aByte, _visibleBytes, aByte.Length);
                     fs.Seek(offset, SeekOrigin.Begin);
                     fs.Read(_visibleBytes, aByte.Length, (int)(limit - offset));
                     // Shifts the view start so it still points at the same file byte after the
                     // older segment's bytes are dropped from the front.
-                    if (_visiblestartbyte - _startoflasttrun > 0)
-                        _visiblestartbyte -= _startoflasttrun;
+                    if (_visiblestartbyte - _startoflastrun > 0)
+                        _visiblestartbyte -= _startoflastrun;
 
                     // The odd-index check keeps two-byte characters aligned. Note that x % 2 is
                     // never greater than 1, so this branch cannot fire as written.
@@ -305,15 +298,15 @@ namespace TalteNex
 
                     _segmentlist.RemoveAt(0);
                     _segmentlist.Add(_currentsegment);
-                    _startoflasttrun = aByte.Length;
+                    _startoflastrun = aByte.Length;
                     _lastsegmentend = limit;
                 }
-                else if (type == readDirectionUp)
+                else if (readdirection == readDirectionUp)
                 {
-                    // Keeps only the first held segment, the bytes before _startoflasttrun, and
+                    // Keeps only the first held segment, the bytes before _startoflastrun, and
                     // prepends the previous range in front of it.
-                    aByte = new byte[_startoflasttrun];
-                    Array.Copy(_visibleBytes, 0, aByte, 0, _startoflasttrun);
+                    aByte = new byte[_startoflastrun];
+                    Array.Copy(_visibleBytes, 0, aByte, 0, _startoflastrun);
                     limit = (_lastsegmentend - _visibleBytes.Length);
                     offset = (_lastsegmentend - _visibleBytes.Length - WINDOWSIZE);
                     if (offset < 0)
@@ -330,22 +323,18 @@ namespace TalteNex
                     _segmentlist.RemoveAt(_segmentlist.Count - 1);
                     _segmentlist.Insert(0, _currentsegment);
                     _lastsegmentend = offset + _visibleBytes.Length;
-                    _startoflasttrun = (int)(limit - offset);
+                    _startoflastrun = (int)(limit - offset);
                 }
             }
-            if (_visibleBytes.Length == 0)
-            {
-                return 0;
-            }
-            else
-                return (_visibleBytes.Length);
+            return _visibleBytes.Length;
 
         }
 
         /// <summary>
-        /// cursorCommand 0 pages forward and 1 pages back. keepCurrent skips the first-press guard
-        /// when moving forward. byDirectiveCommands marks a scroll-bar action instead of a
-        /// caret-driven one. _visiblestartbyte is left pointing just past the text that was shown.
+        /// cursorCommand readDirectionDown pages forward and readDirectionUp pages back.
+        /// keepCurrent skips the first-press guard when moving forward. byDirectiveCommands marks a
+        /// scroll-bar action instead of a caret-driven one. _visiblestartbyte is left pointing just
+        /// past the text that was shown.
         /// </summary>
         private void ReadSegment(int cursorCommand, bool keepCurrent, bool byDirectiveCommands)
         {
@@ -363,13 +352,13 @@ namespace TalteNex
                 BYTEOFFSET = 2;
             }
 
-            if (cursorCommand == 0)
+            if (cursorCommand == readDirectionDown)
             {
                 _scrollIsAtEnd = true;
                 if (!byDirectiveCommands)
                 {
                     count = txtSourceText.GetLineFromCharIndex(txtSourceText.SelectionStart) + 1;
-                    res = NumberOfBytesAfterText();
+                    res = CharsAfterCaret();
                     // Nothing is loaded while at least a screen of lines remains below the caret,
                     // or while text remains after it; the text box scrolls on its own.
                     if ((txtSourceText.Lines.Length - count >= _linesinwindow) || (res > 0))
@@ -410,7 +399,7 @@ namespace TalteNex
                     if (byDirectiveCommands && _visiblestartbyte < _visibleendbyte &&
                             _visiblestartbyte > (_visibleBytes.Length - _linesinwindow * _displaycolumns))
                     {
-                        ReadPreamble(_computeencodingbom);
+                        MoveStartBack(_computeencodingbom);
                         try
                         {
                             // The carried-over text is decoded with the same rules as the main
@@ -454,7 +443,7 @@ namespace TalteNex
                         _expectedsegmentend = Math.Min(_expectedwindowsize, _visibleBytes.Length - _expectedwindowsize);
                         // Backs the start up by the characters on the last visible row, so that
                         // row is shown again at the top.
-                        _visiblestartbyte -= NumberOfCharsBeforeCursor() * BYTEOFFSET;
+                        _visiblestartbyte -= CharsOnBottomRow() * BYTEOFFSET;
                     }
                 }
 
@@ -465,7 +454,7 @@ namespace TalteNex
                 txtSourceText.Clear();
 
                 //position compensation, new lines and returns
-                ReadPreamble(_computeencodingbom);
+                MoveStartBack(_computeencodingbom);
                 byteCount = MoveLimitForward(bom);
                 if (byteCount > 0 && (_visiblestartbyte + _expectedsegmentend + byteCount) < _visibleBytes.Length)
                     _expectedsegmentend += byteCount;
@@ -496,7 +485,7 @@ namespace TalteNex
                 txtSourceText.SelectionLength = 0;
 
             }
-            else if (cursorCommand == 1)
+            else if (cursorCommand == readDirectionUp)
             {
                 // At the very start of the file there is nothing above, so there is nothing to
                 // load.
@@ -505,7 +494,7 @@ namespace TalteNex
                     return;
                 }
                 _stopscrolling = true;
-                res = NumberOfCharsAfterLast(byDirectiveCommands);
+                res = CharsAboveTop(byDirectiveCommands);
                 count = txtSourceText.GetLineFromCharIndex(txtSourceText.GetFirstCharIndexOfCurrentLine());
 
                 if (!byDirectiveCommands)
@@ -517,17 +506,17 @@ namespace TalteNex
                         return;
                     }
 
-                    _currentVScrollBarMax = txtSourceText.GetPositionFromCharIndex(txtSourceText.GetFirstCharIndexOfCurrentLine()).Y;
+                    _caretlinetop = txtSourceText.GetPositionFromCharIndex(txtSourceText.GetFirstCharIndexOfCurrentLine()).Y;
                     if (count >= _linesinwindow)
                     {
                         _scrollIsAtEnd = true;
                         return;
                     }
-                    else if (_currentVScrollBarMax > 1)
+                    else if (_caretlinetop > 1)
                     {
                         // _wintop / _linesinwindow gives pixels per line, so this compares the
                         // caret's line-pixel position with its line index.
-                        if ((_currentVScrollBarMax / (_wintop / _linesinwindow)) >= count)
+                        if ((_caretlinetop / (_wintop / _linesinwindow)) >= count)
                         {
                             txtSourceText.SelectionStart = 0;
                             txtSourceText.ScrollToCaret();
@@ -536,7 +525,7 @@ namespace TalteNex
                         return;
                     }
                     else if ((count >= 0) ||
-                        ((count == 0) && (_currentVScrollBarMax == 1)))
+                        ((count == 0) && (_caretlinetop == 1)))
                     {
                         if (_scrollIsAtEnd)
                         {
@@ -551,13 +540,13 @@ namespace TalteNex
 
                 _scrollIsAtEnd = true;
                 // The view is already at the start of the buffer, so the previous segment is
-                // prepended. The view ends where the old data begins, at _startoflasttrun.
+                // prepended. The view ends where the old data begins, at _startoflastrun.
                 if (_lastSegmentStart == 0 && _currentsegment > 0)
                 {
                     ReadPreamble(_currentsegment, _currentsegment - 1, readDirectionUp);
                     _expectedsegmentend = Math.Min(_expectedwindowsize, _visibleBytes.Length);
-                    _visiblestartbyte = _startoflasttrun - _expectedsegmentend;
-                    _expectedsegmentend += NumberOfCharsAfterCursor() * BYTEOFFSET;
+                    _visiblestartbyte = _startoflastrun - _expectedsegmentend;
+                    _expectedsegmentend += CharsOnFirstLine() * BYTEOFFSET;
 
 
                     if ((_visiblestartbyte + _computeencodingbom + _expectedsegmentend) >= _visibleBytes.Length)
@@ -587,7 +576,7 @@ namespace TalteNex
                 // already a line start.
                 if (_currentsegment > 0 || _visiblestartbyte > 0)
                 {
-                    ReadPreamble(_computeencodingbom);
+                    MoveStartBack(_computeencodingbom);
                     res = MoveLimitForward(bom);
                     if (res > 0 && (_visiblestartbyte + _expectedsegmentend + res) < _visibleBytes.Length)
                         _expectedsegmentend += res;
@@ -634,10 +623,6 @@ namespace TalteNex
                 {
                     break;
                 }
-                else
-                {
-                    data = data + 1;
-                }
             }
             return i;
         }
@@ -647,16 +632,16 @@ namespace TalteNex
         /// True only when the last visible character is the end of the text and no buffered bytes
         /// remain after the view.
         /// </summary>
-        private bool ScrollDownTo10Lines()
+        private bool AtEndOfBuffer()
         {
             bool result = false;
             try
             {
-                int num = txtSourceText.GetCharIndexFromPosition
+                int lastVisible = txtSourceText.GetCharIndexFromPosition
                     (new Point(txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
-                int num1 = txtSourceText.TextLength - num - 1;
-                int num2 = _visibleBytes.Length - _visiblestartbyte;
-                if ((num1 + num2) == 0)
+                int charsAfterView = txtSourceText.TextLength - lastVisible - 1;
+                int bytesLeft = _visibleBytes.Length - _visiblestartbyte;
+                if ((charsAfterView + bytesLeft) == 0)
                 {
                     result = true;
                 }
@@ -670,62 +655,60 @@ namespace TalteNex
         /// Maps the file byte at the top-left of the text box to a scroll-bar value in units of
         /// _lineheight * _xaxismod bytes. It returns 0 when the value is outside the bar's range.
         /// </summary>
-        private int VScrollBarMax()
+        private int VScrollBarValue()
         {
-            int num = 0;
-            int num1 = 0;
-            long num2 = (long)0;
-            int num3 = 0;
+            int topChar = 0;
+            int result = 0;
+            long fileOffset = 0;
+            int value = 0;
             try
             {
-                num = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
+                topChar = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
                 // File offset of buffer byte 0 is _lastsegmentend minus the buffer length. A
                 // character index is added as if it were a byte count.
-                num2 = _lastsegmentend - _visibleBytes.Length;
-                int num4 = _lastSegmentStart + num;
-                num2 = num2 + num4;
-                num3 = (int)(num2 / (long)(_lineheight * _xaxismod));
-                if (num3 >= _vScrollBar1.Minimum && num3 <= _vScrollBar1.Maximum)
+                fileOffset = _lastsegmentend - _visibleBytes.Length;
+                fileOffset += _lastSegmentStart + topChar;
+                value = (int)(fileOffset / (_lineheight * _xaxismod));
+                if (value >= _vScrollBar1.Minimum && value <= _vScrollBar1.Maximum)
                 {
-                    num1 = num3;
+                    result = value;
                 }
             }
             catch (Exception)
             {
             }
-            return num1;
+            return result;
 
-        } //VScrollBarMax
+        } //VScrollBarValue
 
-        private void SetVScrollBarMax()
+        private void SetVScrollBarValue()
         {
-            int num = 0;
-            long num1 = (long)0;
-            int num2 = 0;
+            int topChar = 0;
+            long fileOffset = 0;
+            int value = 0;
             try
             {
-                num = txtSourceText.GetCharIndexFromPosition
+                topChar = txtSourceText.GetCharIndexFromPosition
                     (new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
-                num1 = _lastsegmentend - _visibleBytes.Length;
-                int num3 = _lastSegmentStart + num;
-                num1 = num1 + num3;
-                num2 = (int)(num1 / (long)(_lineheight * _xaxismod));
-                if (num2 >= _vScrollBar1.Minimum && num2 <= _vScrollBar1.Maximum)
+                fileOffset = _lastsegmentend - _visibleBytes.Length;
+                fileOffset += _lastSegmentStart + topChar;
+                value = (int)(fileOffset / (_lineheight * _xaxismod));
+                if (value >= _vScrollBar1.Minimum && value <= _vScrollBar1.Maximum)
                 {
-                    _vScrollBar1.Value = num2;
+                    _vScrollBar1.Value = value;
                 }
             }
             catch (Exception)
             {
             }
 
-        } //SetVScrollBarMax
+        } //SetVScrollBarValue
 
         /// <summary>
         /// Characters on the first line, capped at _displaycolumns - 2. Used as a backward overlap
         /// so the old top line stays in view.
         /// </summary>
-        private int NumberOfCharsAfterCursor()
+        private int CharsOnFirstLine()
         {
 
             if (txtSourceText.TextLength <= 0)
@@ -733,35 +716,35 @@ namespace TalteNex
                 return 0;
             }
 
-            int num = 0;
+            int count = 0;
             try
             {
                 if (txtSourceText.Lines[0].Length >= _displaycolumns - 2)
                 {
-                    num = _displaycolumns - 2;
+                    count = _displaycolumns - 2;
                 }
                 else
                 {
-                    num = txtSourceText.Lines[0].Length;
+                    count = txtSourceText.Lines[0].Length;
                 }
 
-                if (num < 0)
+                if (count < 0)
                 {
-                    num = 0;
+                    count = 0;
                 }
             }
             catch (Exception)
             {
             }
 
-            return num;
+            return count;
         }
 
         /// <summary>
         /// Characters on the bottom visible row: the index at the bottom-right corner minus the
         /// index at the bottom-left corner.
         /// </summary>
-        private int NumberOfCharsBeforeCursor()
+        private int CharsOnBottomRow()
         {
 
             if (txtSourceText.TextLength <= 0)
@@ -769,23 +752,23 @@ namespace TalteNex
                 return 0;
             }
 
-            int num = 0;
+            int count = 0;
             try
             {
-                int num1 = txtSourceText.GetCharIndexFromPosition(new Point(0, txtSourceText.ClientSize.Height));
-                int num2 = txtSourceText.GetCharIndexFromPosition
+                int rowStart = txtSourceText.GetCharIndexFromPosition(new Point(0, txtSourceText.ClientSize.Height));
+                int rowEnd = txtSourceText.GetCharIndexFromPosition
                     (new Point(txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
-                num = num2 - num1;
-                if (num < 0)
+                count = rowEnd - rowStart;
+                if (count < 0)
                 {
-                    num = 0;
+                    count = 0;
                 }
             }
             catch (Exception)
             {
             }
 
-            return num;
+            return count;
         }
 
 
@@ -793,24 +776,24 @@ namespace TalteNex
         /// Index of the character just before the top visible one; with threelines, the third row
         /// is used instead. Returns -1 only when the text box throws.
         /// </summary>
-        private int NumberOfCharsAfterLast(bool threelines)
+        private int CharsAboveTop(bool threelines)
         {
 
             int i = -1;
             try
             {
-                int num;
+                int topChar;
 
                 if (threelines)
                 {
-                    num = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y + (_lineheight * 2)));
+                    topChar = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y + (_lineheight * 2)));
                 }
                 else
                 {
-                    num = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
+                    topChar = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y));
                 }
 
-                i = num - 1;
+                i = topChar - 1;
                 if (i < 0)
                 {
                     i = 0;
@@ -827,13 +810,13 @@ namespace TalteNex
         /// Characters after the caret's row position; 0 also clears _stopscrolling so the next
         /// request loads.
         /// </summary>
-        private int NumberOfBytesAfterText()
+        private int CharsAfterCaret()
         {
             int i = -1;
             try
             {
-                int i2 = txtSourceText.GetCharIndexFromPosition(txtSourceText.GetPositionFromCharIndex(txtSourceText.SelectionStart));
-                i = txtSourceText.TextLength - (i2 + 1);
+                int caretChar = txtSourceText.GetCharIndexFromPosition(txtSourceText.GetPositionFromCharIndex(txtSourceText.SelectionStart));
+                i = txtSourceText.TextLength - (caretChar + 1);
                 if (i < 0)
                 {
                     i = 0;
@@ -848,40 +831,38 @@ namespace TalteNex
             }
             return i;
 
-        } //noOfBytesAfterText
+        } //CharsAfterCaret
 
 
         /// <summary>
         /// False when fewer than a screen of lines, counting newlines and wrapped rows, lie above
         /// the third visible row. A page up then has to load data.
         /// </summary>
-        private bool LinesAfterCursor()
+        private bool ScreenOfLinesAbove()
         {
             bool result = true;
             if (_displaycolumns <= 0)
                 return true;
             try
             {
-                int num = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y + (_lineheight * 2)));
-                num--;
-                int num5 = num;
-                if (num5 >= _linesinwindow * _displaycolumns)
+                int charsAbove = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.Bounds.X, txtSourceText.Bounds.Y + (_lineheight * 2)));
+                charsAbove--;
+                if (charsAbove >= _linesinwindow * _displaycolumns)
                 {
                     return true;
                 }
-                int num1 = 0;
-                char[] chArray = txtSourceText.Text.Substring(0, num).ToCharArray();            
-                int num7 = chArray.Length - 1;
-                int num2 = 0;
-                for (int i = 0; i <= num7; i++)
+                int lastNewline = 0;
+                char[] chArray = txtSourceText.Text.Substring(0, charsAbove).ToCharArray();            
+                int newlines = 0;
+                for (int i = 0; i < chArray.Length; i++)
                 {
                     if (chArray[i] == '\n')
                     {
-                        num2++;
-                        num1 = i;
+                        newlines++;
+                        lastNewline = i;
                     }
                 }
-                if (num2 >= _linesinwindow)
+                if (newlines >= _linesinwindow)
                 {
                     result = true;
                 }
@@ -889,11 +870,11 @@ namespace TalteNex
                 {
                     // Wrapped rows are the characters after the last newline divided by the column
                     // count, rounded up. For example, 130 characters at 64 columns gives 3 rows.
-                    int num3 = (num5 - num1) / _displaycolumns;
-                    if (((num5 - num1) % _displaycolumns) > 0)
-                        num3++;
-                    num3 += num2;
-                    if (num3 < _linesinwindow)
+                    int rows = (charsAbove - lastNewline) / _displaycolumns;
+                    if (((charsAbove - lastNewline) % _displaycolumns) > 0)
+                        rows++;
+                    rows += newlines;
+                    if (rows < _linesinwindow)
                     {
                         result = false;
                     }
@@ -909,41 +890,40 @@ namespace TalteNex
         /// False when fewer than a screen of lines lie below the last visible character. A page
         /// down then has to load data.
         /// </summary>
-        private bool LinesBeforeCursor()
+        private bool ScreenOfLinesBelow()
         {
             bool result = true;
             if (_displaycolumns <= 0)
                 return true;
             try
             {
-                int num = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
-                num++;
-                int num4 = txtSourceText.TextLength - num;
-                if (num4 < _linesinwindow * _displaycolumns)
+                int afterBottom = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
+                afterBottom++;
+                int charsBelow = txtSourceText.TextLength - afterBottom;
+                if (charsBelow < _linesinwindow * _displaycolumns)
                 {
-                    int num1 = 0;
-                    char[] chArray = txtSourceText.Text.Substring(num).ToCharArray();
-                    int num5 = chArray.Length - 1;
-                    int num2 = 0;
-                    for (int i = 0; i <= num5; i++)
+                    int lastNewline = 0;
+                    char[] chArray = txtSourceText.Text.Substring(afterBottom).ToCharArray();
+                    int newlines = 0;
+                    for (int i = 0; i < chArray.Length; i++)
                     {
                         if (chArray[i] == '\n')
                         {
-                            num2++;
-                            num1 = i;
+                            newlines++;
+                            lastNewline = i;
                         }
                     }
-                    if (num2 >= _linesinwindow)
+                    if (newlines >= _linesinwindow)
                     {
                         result = true;
                     }
                     else
                     {
-                        int num3 = (num4 - num1) / _displaycolumns;
-                        if (((num4 - num1) % _displaycolumns) > 0)
-                            num3++;
-                        num3 += num2;
-                        if (num3 < _linesinwindow)
+                        int rows = (charsBelow - lastNewline) / _displaycolumns;
+                        if (((charsBelow - lastNewline) % _displaycolumns) > 0)
+                            rows++;
+                        rows += newlines;
+                        if (rows < _linesinwindow)
                         {
                             result = false;
                         }
@@ -960,7 +940,7 @@ namespace TalteNex
         /// Returns the number of characters after the bottom-right visible one. Fewer than 10 with
         /// a trailing space counts as 0 and arms _stopscrolling.
         /// </summary>
-        private int BytesAfterCursor()
+        private int CharsAfterBottom()
         {
             int res = -1;
             try
@@ -985,7 +965,7 @@ namespace TalteNex
         /// _expectedsegmentend by the same amount. It looks back at most 1,000 bytes and otherwise
         /// leaves the start where it is.
         /// </summary>
-        private void ReadPreamble(int startOfStringmod)
+        private void MoveStartBack(int startOfStringmod)
         {
             try
             {
@@ -997,14 +977,14 @@ namespace TalteNex
                 {
                     int segmentEnd = -1;
                     int marker = 0;
-                    int constant = 0;
+                    int searchEnd = 0;
                     int searchLimit = 1000;
 
                     marker = _visiblestartbyte - BYTEOFFSET;
-                    constant = Math.Max(marker - searchLimit, 0);
+                    searchEnd = Math.Max(marker - searchLimit, 0);
                     segmentEnd = marker;
 
-                    while (segmentEnd > constant)
+                    while (segmentEnd > searchEnd)
                     {
                         if (_visibleBytes[segmentEnd] == 10)
                             break;
@@ -1012,7 +992,7 @@ namespace TalteNex
                         segmentEnd -= BYTEOFFSET;
 
                     }
-                    if (segmentEnd > constant)
+                    if (segmentEnd > searchEnd)
                     {
                         _expectedsegmentend += marker - segmentEnd;
                         _visiblestartbyte -= marker - segmentEnd;
@@ -1036,24 +1016,24 @@ namespace TalteNex
                 {
                     int segmentEnd = -1;
                     int marker = 0;
-                    int constant = 0;
+                    int searchEnd = 0;
                     int addToLimit = 1000;
 
                     marker = _visiblestartbyte + startOfStringmod + _expectedsegmentend;
 
                     if (marker < _visibleBytes.Length)
                     {
-                        constant = marker + Math.Min(_visibleBytes.Length - marker - BYTEOFFSET, addToLimit);
+                        searchEnd = marker + Math.Min(_visibleBytes.Length - marker - BYTEOFFSET, addToLimit);
 
                         segmentEnd = marker;
-                        while (segmentEnd <= constant)
+                        while (segmentEnd <= searchEnd)
                         {
                             if (_visibleBytes[segmentEnd] == 10)
                                 break;
 
                             segmentEnd += BYTEOFFSET;
                         }
-                        if (segmentEnd <= constant)
+                        if (segmentEnd <= searchEnd)
                         {
                             return (segmentEnd - marker) + BYTEOFFSET;
                             /* returns number of bytes to the next newline */
@@ -1075,7 +1055,7 @@ namespace TalteNex
             int res = 0;
             try
             {
-                if ((int)_currentsegment <= 0)
+                if (_currentsegment <= 0)
                 { 
                     return 0;
                 }
@@ -1124,7 +1104,7 @@ namespace TalteNex
             int res = 0;
             try
             {
-                if ((int)_currentsegment >= LASTSEGMENT)
+                if (_currentsegment >= LASTSEGMENT)
                 {
                     return 0;
                 }
@@ -1168,7 +1148,7 @@ namespace TalteNex
         /// Shows the tail of the buffer, aligned to a line start, with the caret at the end, and
         /// marks end of file.
         /// </summary>
-        private void openDocument()
+        private void ShowLastPage()
         {
             if (_visibleBytes.Length <= WINDOWSIZE)
             {
@@ -1180,7 +1160,7 @@ namespace TalteNex
             }
 
             _visiblestartbyte = _visibleBytes.Length - _expectedsegmentend;
-            ReadPreamble(0);
+            MoveStartBack(0);
             txtSourceText.Clear();
             if (_fileEncoding.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
                 txtSourceText.Text = System.Text.Encoding.BigEndianUnicode.GetString(_visibleBytes, _visiblestartbyte, _expectedsegmentend);
@@ -1241,7 +1221,7 @@ namespace TalteNex
                 return;
             }
 
-            _filelenght = fs.Length;
+            _filelength = fs.Length;
             _currentsegment = 0;
             _path = new System.IO.FileInfo(_filename).DirectoryName;
 
@@ -1343,36 +1323,36 @@ namespace TalteNex
                 _lineheight = 15;
 
 
-            _nsbasemult = CalcLineHeight();
-            if (_nsbasemult <= 0)
-                _nsbasemult = 7;
+            _charwidth = CalcCharWidth();
+            if (_charwidth <= 0)
+                _charwidth = _defaultcharwidth;
 
             _linesinwindow = txtSourceText.Height / _lineheight;
             if (_linesinwindow <= 0)
                 _linesinwindow = 27;
 
-            _displaycolumns = txtSourceText.Width / _nsbasemult;
+            _displaycolumns = txtSourceText.Width / _charwidth;
             if (_displaycolumns <= 0)
                 _displaycolumns = 64;
             _expectedwindowsize = 200000;
             // A window is 1,000,000 characters' worth of bytes. A file no bigger than that is held
             // as one segment.
             WINDOWSIZE = 1000000 * BYTEOFFSET;
-            if (WINDOWSIZE >= _filelenght)
+            if (WINDOWSIZE >= _filelength)
             {
-                WINDOWSIZE = _filelenght;
+                WINDOWSIZE = _filelength;
                 LASTSEGMENT = 0;
                 _expectedwindowsize = (int)WINDOWSIZE;
             }
             else
-                LASTSEGMENT = (int)(_filelenght / WINDOWSIZE) - 1;
+                LASTSEGMENT = (int)(_filelength / WINDOWSIZE) - 1;
 
             _visiblesegments = new long[LASTSEGMENT, 2];
 
 
             // For files over 10 GB each scroll step covers 100 times more bytes, keeping Maximum
             // within int.
-            if (_filelenght > 10000000000)
+            if (_filelength > 10000000000)
             {
                 _xaxismod = 100;
             }
@@ -1380,7 +1360,7 @@ namespace TalteNex
             //VScrollBar1
             _vScrollBar1.Minimum = 1;
             // One scroll-bar unit stands for _lineheight * _xaxismod bytes of the file.
-            _vScrollBar1.Maximum = (int)(_filelenght / _lineheight / _xaxismod);
+            _vScrollBar1.Maximum = (int)(_filelength / _lineheight / _xaxismod);
             _vScrollBar1.LargeChange = _linesinwindow;
             _vScrollBar1.SmallChange = 1;
 
@@ -1400,9 +1380,9 @@ namespace TalteNex
 
 
             // Loads segment 0 and shows its first page; keepCurrent skips the first-press guard.
-            ReadPreamble(0, 0, 0);
+            ReadPreamble(0, 0, readDirectionDown);
 
-            ReadSegment(0, true, false);
+            ReadSegment(readDirectionDown, true, false);
         }
 
         private void FileDragDrop(object sender, DragEventArgs e)
@@ -1482,8 +1462,8 @@ namespace TalteNex
                 {
                     // Page up loads the previous data only when less than a screen remains above.
                     // Otherwise it steps the caret up row by row inside the text box.
-                    if (!LinesAfterCursor())
-                        ReadSegment(1, false, true);
+                    if (!ScreenOfLinesAbove())
+                        ReadSegment(readDirectionUp, false, true);
                     else
                     {
                         txtSourceText.SuspendLayout();
@@ -1499,7 +1479,7 @@ namespace TalteNex
                         }
                         txtSourceText.ResumeLayout();
                     }
-                    mod = VScrollBarMax();
+                    mod = VScrollBarValue();
                     if (mod > 0)
                     {
                         e.NewValue = mod;
@@ -1508,14 +1488,14 @@ namespace TalteNex
                 }
                 else if (e.Type == ScrollEventType.LargeIncrement)
                 {
-                    if (!LinesBeforeCursor())
+                    if (!ScreenOfLinesBelow())
                     {
                         unusedTextBytes = txtSourceText.GetCharIndexFromPosition(new Point(
                           txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
                         // The unshown text after the bottom row is given back to
                         // _visiblestartbyte, so the next load starts at the bottom row.
                         _visiblestartbyte -= (txtSourceText.TextLength - unusedTextBytes) * BYTEOFFSET;
-                        ReadSegment(0, false, true);
+                        ReadSegment(readDirectionDown, false, true);
                     }
                     else
                     {
@@ -1528,7 +1508,7 @@ namespace TalteNex
                         txtSourceText.SelectionStart = charindex;
                         txtSourceText.ScrollToCaret();
                     }
-                    mod = VScrollBarMax();
+                    mod = VScrollBarValue();
                     if (mod > 0)
                     {
                         e.NewValue = mod;
@@ -1537,21 +1517,21 @@ namespace TalteNex
                 }
                 else if (e.Type == ScrollEventType.SmallIncrement)
                 {
-                    if (_atEndOfFile || BytesAfterCursor() != 0)
+                    if (_atEndOfFile || CharsAfterBottom() != 0)
                     {
                         unusedTextBytes = txtSourceText.GetCharIndexFromPosition(new Point(txtSourceText.ClientSize.Width, txtSourceText.ClientSize.Height));
                         txtSourceText.SelectionStart = unusedTextBytes;
                     }
                     else
                     {
-                        ReadSegment(0, false, true);
+                        ReadSegment(readDirectionDown, false, true);
                     }
                 }
                 else if (e.Type == ScrollEventType.SmallDecrement)
                 {
-                    if ((_currentsegment > 0 || _lastSegmentStart > 0) && NumberOfCharsAfterLast(false) == 0)
+                    if ((_currentsegment > 0 || _lastSegmentStart > 0) && CharsAboveTop(false) == 0)
                     {
-                        ReadSegment(1, false, true);
+                        ReadSegment(readDirectionUp, false, true);
                     }
                     else
                     {
@@ -1574,19 +1554,19 @@ namespace TalteNex
                             this.Cursor = Cursors.WaitCursor;
                             _segmentlist.Clear();
                             _visibleBytes = new byte[0];
-                            res = ReadPreamble(0, 0, 0);
+                            res = ReadPreamble(0, 0, readDirectionDown);
                             if (res > 0)
                             {
                                 txtSourceText.Clear();
                                 _visiblestartbyte = 0;
                                 _visibleendbyte = 0;
-                                ReadSegment(0, true, false);
+                                ReadSegment(readDirectionDown, true, false);
                             }
                         }
                         else
                         {
                             _visiblestartbyte = 0;
-                            ReadSegment(0, true, false);
+                            ReadSegment(readDirectionDown, true, false);
                         }
                     }
                     else if (e.NewValue >= (_vScrollBar1.Maximum - _vScrollBar1.LargeChange))
@@ -1597,11 +1577,11 @@ namespace TalteNex
                             _segmentlist.Clear();
                             _visibleBytes = new byte[0];
                             res = ReadPreamble(_currentsegment, LASTSEGMENT, readDirectionDown);
-                            openDocument();
+                            ShowLastPage();
                         }
                         else
                         {
-                            openDocument();
+                            ShowLastPage();
                         }
                     }
                     else
@@ -1622,12 +1602,12 @@ namespace TalteNex
                         {
                             this.Cursor = Cursors.WaitCursor;
                             _segmentlist.Clear();
-                            res = ReadPreamble(segment, segment, 0);
+                            res = ReadPreamble(segment, segment, readDirectionDown);
                             if (res > 0)
                             {
                                 _visiblestartbyte = 0;
                                 _visibleendbyte = 0;
-                                ReadSegment(0, false, true);
+                                ReadSegment(readDirectionDown, false, true);
                             }
                         }
                         else
@@ -1641,11 +1621,11 @@ namespace TalteNex
                                 // The file offset is converted to an index in the buffer by
                                 // counting back from the end of the file (or the buffer end). An
                                 // out-of-range result falls back to 0.
-                                checkpoint = _visibleBytes.Length - (_filelenght - (long)e.NewValue * (long)_lineheight * _xaxismod);
+                                checkpoint = _visibleBytes.Length - (_filelength - (long)e.NewValue * _lineheight * _xaxismod);
                             }
                             else
                             {
-                                checkpoint = _visibleBytes.Length - (_lastsegmentend - (long)e.NewValue * (long)_lineheight * _xaxismod);
+                                checkpoint = _visibleBytes.Length - (_lastsegmentend - (long)e.NewValue * _lineheight * _xaxismod);
                                 if (checkpoint <= 0)
                                     checkpoint = _visibleBytes.Length;
                             }
@@ -1660,7 +1640,7 @@ namespace TalteNex
                                 checkpoint -= 1;
 
                             _visiblestartbyte = (int)checkpoint;
-                            ReadSegment(0, false, true);
+                            ReadSegment(readDirectionDown, false, true);
                         }
                     }
                 }
@@ -1684,7 +1664,7 @@ namespace TalteNex
                 return;
 
             _linesinwindow = txtSourceText.Height / _lineheight;
-            _displaycolumns = txtSourceText.Width / _nsbasemult;
+            _displaycolumns = txtSourceText.Width / _charwidth;
             _vScrollBar1.LargeChange = _linesinwindow;
         }
 
@@ -1698,17 +1678,17 @@ namespace TalteNex
             if (e.KeyCode == Keys.PageDown || e.KeyCode == Keys.Down) //ctrlkeys.pagedown || ctrlKeys.linedown
             {
                 e.Handled = true;
-                if (ScrollDownTo10Lines())
+                if (AtEndOfBuffer())
                     return;
              
                 ScrollDown();
-                SetVScrollBarMax();
+                SetVScrollBarValue();
             }
             else if (e.KeyCode == Keys.PageUp || e.KeyCode == Keys.Up)  //ctrlKeys.pageup || ctrlKeys.lineup
             {
                 e.Handled = true;
                 ScrollUp();
-                SetVScrollBarMax();
+                SetVScrollBarValue();
             }
             else if (e.KeyCode == Keys.End && e.Modifiers == Keys.Control)
             {
@@ -1718,16 +1698,16 @@ namespace TalteNex
               this.Cursor = Cursors.WaitCursor;
               _segmentlist.Clear();
               _visibleBytes = new byte[0];
-              _res = ReadPreamble(_currentsegment, LASTSEGMENT, 0);
+              _res = ReadPreamble(_currentsegment, LASTSEGMENT, readDirectionDown);
               if (_res > 0)
               {
                   _currentsegment = LASTSEGMENT;
-                  openDocument();
+                  ShowLastPage();
               }
               this.Cursor = Cursors.Default;
               _vScrollBar1.Value = _vScrollBar1.Maximum;
               // Reports the position back to the main form through a shared static.
-              Form1.textSearchPosition = _filelenght;
+              Form1.textSearchPosition = _filelength;
             }
             else if (e.KeyCode == Keys.Home && e.Modifiers == Keys.Control)
             {
@@ -1742,7 +1722,7 @@ namespace TalteNex
               {
                   _currentsegment = 0;
                   txtSourceText.Clear();
-                  ReadSegment(0, true, false);
+                  ReadSegment(readDirectionDown, true, false);
               }
               this.Cursor = Cursors.Default;
               _vScrollBar1.Value = _vScrollBar1.Minimum;
@@ -1769,19 +1749,19 @@ namespace TalteNex
                 _segmentlist.Clear();
                 ReadPreamble(1, 0, readDirectionUp);
 
-                ReadSegment(0, false, false);
+                ReadSegment(readDirectionDown, false, false);
             }
 
             txtSourceText.SelectionStart = 0;
             txtSourceText.Focus();
-            // Column count uses the fixed 7-pixel width here, not the measured _nsbasemult.
+            // Column count uses the fixed 7-pixel width here, not the measured _charwidth.
             _displaycolumns = txtSourceText.Width / _defaultcharwidth;
             _vScrollBar1.LargeChange = txtSourceText.ClientSize.Height /
                  ((int)txtSourceText.Font.GetHeight() * (txtSourceText.Font.Height / (int)txtSourceText.Font.SizeInPoints) + 2);
             _vScrollBar1.Value = _vScrollBar1.Minimum;
         }
 
-        private void fileToolStripMenuItem_Click(object sender, System.EventArgs e)
+        private void menuFileOpen_Click(object sender, System.EventArgs e)
         {
             System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
             openFileDialog1.InitialDirectory = _path;
@@ -1791,8 +1771,7 @@ namespace TalteNex
             openFileDialog1.Filter = "xml files (*.xml)|*.xml|xsl files (*.xsl;*.xslt)|*.xsl;*.xslt|xsd files (*.xsd)|*.xsd|wsdl files (*.wsdl)|*.wsdl|All files (*.*)|*.*";
             openFileDialog1.FilterIndex = 0;
 
-            System.Windows.Forms.DialogResult res = System.Windows.Forms.DialogResult.Cancel;
-            res = openFileDialog1.ShowDialog();
+            System.Windows.Forms.DialogResult res = openFileDialog1.ShowDialog();
             if (res == System.Windows.Forms.DialogResult.OK)
             {
                 try
