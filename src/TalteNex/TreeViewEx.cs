@@ -48,7 +48,7 @@ namespace TalteNex
         int elementCount;
         int endTagWithinElementCount;
         FileStream locfs;
-        int seg;
+        int scanPos;
         int readPos;
         bool equalsBeforeGT;
         RichTextBox selectedRichTextBox;
@@ -2665,7 +2665,7 @@ namespace TalteNex
         {
             int len=0;
             Encoding localEnc = Form1.enc;
-            char[] arrByte = null;
+            char[] chars = null;
             byte[] beginBytes = null;
             byte[] endBytes = null;
             string bstr = string.Empty;
@@ -2676,21 +2676,21 @@ namespace TalteNex
                 bstr = Form1.storage[segment, Storage_begsw];
                 len =  localEnc.GetByteCount(bstr.ToCharArray());
                 beginBytes = new byte[len];
-                arrByte = bstr.ToCharArray();
+                chars = bstr.ToCharArray();
                 // Big-endian UTF-16 and little-endian UTF-16 need their own encoders. Both give
                 // the same byte count as localEnc.GetByteCount, since both use two bytes per
                 // character.
                 if (localEnc.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
                 {
-                    Encoding.BigEndianUnicode.GetBytes(arrByte, 0, arrByte.Length, beginBytes, 0);
+                    Encoding.BigEndianUnicode.GetBytes(chars, 0, chars.Length, beginBytes, 0);
                 }
                 else if(localEnc.BodyName == "utf-16" || localEnc.BodyName.ToUpper().StartsWith("UNICODE"))
                 {
-                    Encoding.Unicode.GetBytes(arrByte, 0, arrByte.Length, beginBytes, 0);
+                    Encoding.Unicode.GetBytes(chars, 0, chars.Length, beginBytes, 0);
                 }
                 else
                 {
-                    localEnc.GetBytes(arrByte, 0, arrByte.Length, beginBytes, 0);
+                    localEnc.GetBytes(chars, 0, chars.Length, beginBytes, 0);
                 }
             }
             // add the end tags that close the segment
@@ -2699,18 +2699,18 @@ namespace TalteNex
                 bstr = Form1.storage[segment, Storage_endsw];
                 len = localEnc.GetByteCount(bstr.ToCharArray());
                 endBytes = new byte[len];
-                arrByte = bstr.ToCharArray();
+                chars = bstr.ToCharArray();
                 if (localEnc.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
                 {
-                    Encoding.BigEndianUnicode.GetBytes(arrByte, 0, arrByte.Length, endBytes, 0);
+                    Encoding.BigEndianUnicode.GetBytes(chars, 0, chars.Length, endBytes, 0);
                 }
                 else if (localEnc.BodyName == "utf-16" || localEnc.BodyName.ToUpper().StartsWith("UNICODE"))
                 {
-                    Encoding.Unicode.GetBytes(arrByte, 0, arrByte.Length, endBytes, 0);
+                    Encoding.Unicode.GetBytes(chars, 0, chars.Length, endBytes, 0);
                 }
                 else
                 {
-                    localEnc.GetBytes(arrByte, 0, arrByte.Length, endBytes, 0);
+                    localEnc.GetBytes(chars, 0, chars.Length, endBytes, 0);
                 }
             }
 
@@ -2720,36 +2720,36 @@ namespace TalteNex
             bstr = Form1.docElemTreeNode.Text;
             len = localEnc.GetByteCount(bstr.ToCharArray());
             byte[] rootNodeBytes = new byte[len];
-            arrByte = bstr.ToCharArray();
+            chars = bstr.ToCharArray();
             if (localEnc.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
             {
-                Encoding.BigEndianUnicode.GetBytes(arrByte, 0, arrByte.Length, rootNodeBytes, 0);
+                Encoding.BigEndianUnicode.GetBytes(chars, 0, chars.Length, rootNodeBytes, 0);
             }
             else if (localEnc.BodyName == "utf-16" || localEnc.BodyName.ToUpper().StartsWith("UNICODE"))
             {
-                Encoding.Unicode.GetBytes(arrByte, 0, arrByte.Length, rootNodeBytes, 0);
+                Encoding.Unicode.GetBytes(chars, 0, chars.Length, rootNodeBytes, 0);
             }
             else
             {
-                localEnc.GetBytes(arrByte, 0, arrByte.Length, rootNodeBytes, 0);
+                localEnc.GetBytes(chars, 0, chars.Length, rootNodeBytes, 0);
             }
 
             // the root end tag
             bstr = "</" + Form1.rootNode + ">";
             len = localEnc.GetByteCount(bstr.ToCharArray());
             byte[] eofBytes = new byte[len];
-            arrByte = bstr.ToCharArray();
+            chars = bstr.ToCharArray();
             if (localEnc.BodyName.ToUpper().StartsWith("UNICODEFFFE"))
             {
-                Encoding.BigEndianUnicode.GetBytes(arrByte, 0, arrByte.Length, eofBytes, 0);
+                Encoding.BigEndianUnicode.GetBytes(chars, 0, chars.Length, eofBytes, 0);
             }
             else if(localEnc.BodyName == "utf-16" || localEnc.BodyName.ToUpper().StartsWith("UNICODE"))
             {
-                Encoding.Unicode.GetBytes(arrByte, 0, arrByte.Length, eofBytes, 0);
+                Encoding.Unicode.GetBytes(chars, 0, chars.Length, eofBytes, 0);
             }
             else
             {
-                localEnc.GetBytes(arrByte, 0, arrByte.Length, eofBytes, 0);
+                localEnc.GetBytes(chars, 0, chars.Length, eofBytes, 0);
             }
             string tempFile = tempPath + "\\taltenex.tmp";
             // Calculate length
@@ -3002,7 +3002,7 @@ namespace TalteNex
             arroffset = -1;
             arrended = -1;
             arrdashend = -1;
-            seg = 0;
+            scanPos = 0;
             readPos = 0;
 
             long bytepos = 0;
@@ -3026,15 +3026,15 @@ namespace TalteNex
                     }
                     fs.Read(handle, 0, bufferLength);
                     cpos = fs.Position;
-                    seg = 0;
+                    scanPos = 0;
                     while (elementsRead < stopCount)
                     {       // detect '<' then next '>' and count end elements
                         if (arroffset == -1)
                         {
-                            arroffset = IndexOfLT(handle, seg);
+                            arroffset = IndexOfLT(handle, scanPos);
                             if (arroffset < 0)
                             {
-                                arrended = IndexOfGT(handle, seg, false);
+                                arrended = IndexOfGT(handle, scanPos, false);
                                 if (arrended <= -1) { break; }      // out of while loop
                                 // Looks back one whole character, two bytes, to test for the '/'
                                 // of "/>".
@@ -3044,7 +3044,7 @@ namespace TalteNex
                                     elementsRead += 1;
                                 }
                                 if (elementsRead == stopCount) { break; }
-                                seg = arrended;
+                                scanPos = arrended;
                                 readPos = 0;
                                 arroffset = -1;
                                 arrended = -1;
@@ -3087,14 +3087,14 @@ namespace TalteNex
                                         elementsRead += 1;
                                     }
                                     if (elementsRead == stopCount) { break; }
-                                    seg = arrended + bytestep;
+                                    scanPos = arrended + bytestep;
                                     readPos = 0;
                                     if (handle[arrended - bytestep] == '/')
                                     {
                                         arroffset = -1;
                                         arrended = -1;
                                         arrdashend = -1;
-                                        if (seg < bufferLength) { continue; }
+                                        if (scanPos < bufferLength) { continue; }
                                         break;
                                     }
                                     // The fourth argument of 1 moves the quote scan one byte
@@ -3106,7 +3106,7 @@ namespace TalteNex
                                     }
                                     arrended = -1;
                                     arrdashend = -1;
-                                    if (seg < bufferLength) { continue; }
+                                    if (scanPos < bufferLength) { continue; }
                                     break;
                                 }
                                 // '>' not in this buffer: back up to the '<'
@@ -3137,7 +3137,7 @@ namespace TalteNex
                                     arroffset = -1;
                                     break;
                                 }
-                                arrended = IndexOfGT(handle, seg, false);
+                                arrended = IndexOfGT(handle, scanPos, false);
                                 if (arrended > 0 || (arrended == 0 && splitSelfClose))
                                 {
                                     if (arrended == 0 || handle[arrended - bytestep] == '/')
@@ -3146,15 +3146,15 @@ namespace TalteNex
                                         elementsRead += 1;
                                     }
                                     if (elementsRead == stopCount) { break; }
-                                    seg = arrended + bytestep;
+                                    scanPos = arrended + bytestep;
                                     readPos = 0;
                                     arroffset = -1;
                                     arrended = -1;
                                     arrdashend = -1;
-                                    if (seg < bufferLength) { continue; }
+                                    if (scanPos < bufferLength) { continue; }
                                     break;
                                 }
-                                seg += bytestep;
+                                scanPos += bytestep;
                                 if (arroffset >= 0 && arrended == -1) { break; }
                                 arroffset = -1;
                                 continue;
@@ -3168,7 +3168,7 @@ namespace TalteNex
                         }
                         elementsRead += 1;
                         if (elementsRead == stopCount) { break; }
-                        seg = arrended;
+                        scanPos = arrended;
                         readPos = 0;
                         arroffset = -1;
                         arrended = -1;
@@ -3230,7 +3230,7 @@ namespace TalteNex
             arroffset = -1;
             arrended = -1;
             arrdashend = -1;
-            seg = 0;
+            scanPos = 0;
             readPos = 0;
 
             long bytepos = 0;
@@ -3261,20 +3261,20 @@ namespace TalteNex
                     }
                     fs.Read(handle, 0, bufferLength);      // read one block into memory for analysis
                     cpos = fs.Position;
-                    seg = 0;
+                    scanPos = 0;
                     // One iteration handles one '<' ... '>' pair. The loop is left with break
                     // whenever the block runs out, and the outer loop then reads the next block.
                     while (elementsRead < endTagCount)
                     {       // seek '<' then '>' and count end elements
                         if (arroffset == -1)
                         {
-                            arroffset = IndexOfLT(handle, seg);        // is there a < in the block read
+                            arroffset = IndexOfLT(handle, scanPos);        // is there a < in the block read
                             // There is no '<' in the rest of the block. The tag that opened in the
                             // previous block may close here, so a '/' just before the first '>'
                             // still counts as one end tag.
                             if (arroffset < 0)
                             {
-                                arrended = IndexOfGT(handle, seg, false);
+                                arrended = IndexOfGT(handle, scanPos, false);
                                 if (arrended <= -1) { break; }      // out of while loop
                                 if (arrended > 0 && handle[arrended - 1] == '/') // no < so was it <..../> or </>
                                 {
@@ -3282,7 +3282,7 @@ namespace TalteNex
                                     elementsRead += 1;
                                 }
                                 if (elementsRead == endTagCount) { break; }     // already the correct number of nodes for this segment
-                                seg = arrended;
+                                scanPos = arrended;
                                 readPos = 0;
                                 arroffset = -1;
                                 arrended = -1;
@@ -3334,27 +3334,27 @@ namespace TalteNex
                                     }
                                     if (elementsRead == endTagCount) { break; }
                                     // The next '<' search resumes one byte after this '>'.
-                                    seg = arrended + 1;
+                                    scanPos = arrended + 1;
                                     readPos = 0;
                                     if (handle[arrended - 1] == '/')
                                     {
                                         arroffset = -1;
                                         arrended = -1;
                                         arrdashend = -1;
-                                        if (seg < bufferLength) { continue; }
+                                        if (scanPos < bufferLength) { continue; }
                                         break;
                                     }
                                     // For a tag with attributes, QuotesBalanced checks that the
                                     // quotes are balanced. If they are not, the '>' found lies
                                     // inside an attribute value, and arroffset is kept so the same
-                                    // tag is scanned again from seg.
+                                    // tag is scanned again from scanPos.
                                     if (!equalsBeforeGT || QuotesBalanced(handle, arroffset, arrended, 0))
                                     {
                                         arroffset = -1;
                                     }
                                     arrended = -1;
                                     arrdashend = -1;
-                                    if (seg < bufferLength) { continue; }
+                                    if (scanPos < bufferLength) { continue; }
                                     break;
                                 }
                                 // '>' not in this buffer: back up to the '<'
@@ -3385,7 +3385,7 @@ namespace TalteNex
                                     arroffset = -1;
                                     break;
                                 }
-                                arrended = IndexOfGT(handle, seg, false);
+                                arrended = IndexOfGT(handle, scanPos, false);
                                 // arrended == 0 counts only when the previous block ended with '/'
                                 // and this one begins with '>', which is the split "/>" case.
                                 if (arrended > 0 || (arrended == 0 && splitSelfClose))
@@ -3398,17 +3398,17 @@ namespace TalteNex
                                         elementsRead += 1;
                                     }
                                     if (elementsRead == endTagCount) { break; }
-                                    seg = arrended + 1;
+                                    scanPos = arrended + 1;
                                     readPos = 0;
                                     arroffset = -1;
                                     arrended = -1;
                                     arrdashend = -1;
-                                    if (seg < bufferLength) { continue; }
+                                    if (scanPos < bufferLength) { continue; }
                                     break;
                                 }
                                 // No '>' in the rest of the block. The search moves on one byte,
                                 // and if a '<' is still open the block is abandoned.
-                                seg++;
+                                scanPos++;
                                 if (arroffset >= 0 && arrended == -1) { break; }
                                 arroffset = -1;
                                 continue;
@@ -3425,7 +3425,7 @@ namespace TalteNex
                         }
                         elementsRead += 1;
                         if (elementsRead == endTagCount) { break; }
-                        seg = arrended;
+                        scanPos = arrended;
                         readPos = 0;
                         arroffset = -1;
                         arrended = -1;
